@@ -167,3 +167,30 @@ public sealed class MeFlag
     /// </summary>
     [JsonPropertyName("enabled")] public bool Enabled { get; set; }
 }
+
+public sealed class MeAccount
+{
+    [JsonPropertyName("id")] public string? Id { get; set; }
+    [JsonPropertyName("username")] public string? Username { get; set; }
+    [JsonPropertyName("name")] public string? Name { get; set; }
+    [JsonPropertyName("extension")] public string? Extension { get; set; }
+    [JsonPropertyName("caller_id_number")] public string? CallerIdNumber { get; set; }
+    [JsonPropertyName("tenant_name")] public string? TenantName { get; set; }
+}
+
+public sealed class MeSip
+{
+    [JsonPropertyName("server")] public string? Server { get; set; }
+    /// <summary>
+    /// Null when the API gives no port; ToProfile then falls back to 5061.
+    /// </summary>
+    [JsonPropertyName("port")] public int? Port { get; set; }
+    [JsonPropertyName("username")] public string? Username { get; set; }
+    [JsonPropertyName("password")] public string? Password { get; set; }
+}
+
+public sealed class MeSms
+{
+    [JsonPropertyName("enabled")] public bool Enabled { get; set; }
+    [JsonPropertyName("did")] public string? Did { get; set; }
+}

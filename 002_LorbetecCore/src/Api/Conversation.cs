@@ -30,3 +30,59 @@ public sealed class SmsAutoReplies
     public string Match { get; set; } = "whole";
     public List<SmsAutoReply> Replies { get; set; } = new List<SmsAutoReply>();
 }
+
+/// Whether SMS is on for the account, and its number.
+public sealed class SmsStatus
+{
+    [JsonPropertyName("enabled")] public bool Enabled { get; set; }
+    [JsonPropertyName("did")] public string? Did { get; set; }
+}
+
+public sealed class SmsMessagesPage
+{
+    [JsonPropertyName("messages")] public List<SmsMessage> Messages { get; set; } = new List<SmsMessage>();
+}
+
+public sealed class SmsMessage
+{
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("contact")] public string Contact { get; set; } = "";
+    [JsonPropertyName("message")] public string? Message { get; set; }
+    [JsonPropertyName("date")] public string? Date { get; set; }
+    /// <summary>
+    /// As in a conversation's last_message_type: 1 received, 2 sent.
+    /// </summary>
+    [JsonPropertyName("type")] public int Type { get; set; }
+    /// <summary>
+    /// Delivery status of a sent message, such as "sent", "delivered" or "failed".
+    /// </summary>
+    [JsonPropertyName("status")] public string? Status { get; set; }
+    [JsonPropertyName("read")] public bool Read { get; set; }
+    [JsonPropertyName("media_url")] public string? MediaUrl { get; set; }
+}
+
+public sealed class SmsTemplate
+{
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("label")] public string Label { get; set; } = "";
+    [JsonPropertyName("body")] public string Body { get; set; } = "";
+}
+
+public sealed class SmsAutoReply
+{
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("keyword")] public string Keyword { get; set; } = "";
+    [JsonPropertyName("body")] public string Body { get; set; } = "";
+    [JsonPropertyName("enabled")] public bool Enabled { get; set; }
+}
+
+/// An SMS queued to go out later.
+public sealed class SmsScheduledJob
+{
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("contact")] public string Contact { get; set; } = "";
+    [JsonPropertyName("message")] public string Message { get; set; } = "";
+    [JsonPropertyName("send_at")] public string? SendAt { get; set; }
+    /// "pending", "sent", "failed" or "cancelled".
+    [JsonPropertyName("status")] public string Status { get; set; } = "";
+}

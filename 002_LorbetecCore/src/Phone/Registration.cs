@@ -1,15 +1,5 @@
 namespace Lorbetec.Core.Phone;
 
-// What the registration state reports. A final SIP status of 300 or above reads
-// as Failed, a 2xx as Online, and anything still pending as Connecting.
-public enum RegistrationKind
-{
-    Online,
-    Connecting,
-    Offline,
-    Failed,
-}
-
 public static class Registration
 {
     public const int PjsipSuccess = 0;
