@@ -10,7 +10,6 @@ public static class Json
     public static JsonSerializerOptions Options { get; } = new JsonSerializerOptions
     {
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
-        PropertyNameCaseInsensitive = true,
         Converters = { new FlexibleBoolConverter() },
     };
 }
