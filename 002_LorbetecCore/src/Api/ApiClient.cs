@@ -12,6 +12,7 @@ namespace Lorbetec.Core.Api;
 public sealed class ApiClient
 {
     private readonly ApiClientOptions _options;
+    private readonly string _baseUrl;
     private readonly HttpClient _http;
     // One refresh at a time, so calls that find the token stale together spend the refresh token once.
     private readonly SemaphoreSlim _refreshLock = new(1, 1);
@@ -19,6 +20,7 @@ public sealed class ApiClient
     public ApiClient(ApiClientOptions options)
     {
         _options = options;
+        _baseUrl = options.BaseUrl.TrimEnd('/');
         _http = new HttpClient(options.Handler ?? new HttpClientHandler())
         {
             Timeout = TimeSpan.FromMilliseconds(options.TimeoutMs)
@@ -59,7 +61,7 @@ public sealed class ApiClient
         IReadOnlyList<UploadPart>? files,
         CancellationToken cancellationToken = default)
     {
-        string url = _options.BaseUrl.TrimEnd('/') + path + QueryString(query);
+        string url = _baseUrl + path + QueryString(query);
         // The content is built once and sent again on the retry; disposing it closes the upload streams.
         using HttpContent? content = Content(body, files);
         string? token = authenticated ? await AccessTokenAsync(cancellationToken).ConfigureAwait(false) : null;
@@ -80,12 +82,14 @@ public sealed class ApiClient
 
     private long Now() => _options.NowMs?.Invoke() ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
+    private bool NearExpiry(StoredTokens tokens) => tokens.ExpiresAtMs - Now() <= _options.RefreshSkewMs;
+
     private async Task<string?> AccessTokenAsync(CancellationToken cancellationToken)
     {
         StoredTokens? tokens = await _options.TokenStore.LoadAsync(cancellationToken).ConfigureAwait(false);
         // Without a session the call goes out bare; its 401 then ends in the expired-session path.
         if (tokens is null) return null;
-        if (tokens.ExpiresAtMs - Now() > _options.RefreshSkewMs) return tokens.AccessToken;
+        if (!NearExpiry(tokens)) return tokens.AccessToken;
         return await RefreshAsync(tokens.AccessToken, cancellationToken).ConfigureAwait(false);
     }
 
@@ -96,7 +100,7 @@ public sealed class ApiClient
         {
             StoredTokens? tokens = await _options.TokenStore.LoadAsync(cancellationToken).ConfigureAwait(false);
             // Another call refreshed while this one waited: its token is used as it is.
-            if (tokens is not null && tokens.AccessToken != staleToken && tokens.ExpiresAtMs - Now() > _options.RefreshSkewMs)
+            if (tokens is not null && tokens.AccessToken != staleToken && !NearExpiry(tokens))
             {
                 return tokens.AccessToken;
             }
@@ -107,7 +111,7 @@ public sealed class ApiClient
 
             using HttpContent content = Content(new { refresh_token = tokens.RefreshToken }, null)!;
             using HttpResponseMessage response = await SendAsync(
-                "POST", _options.BaseUrl.TrimEnd('/') + "/auth/refresh", content, null, cancellationToken).ConfigureAwait(false);
+                "POST", _baseUrl + "/auth/refresh", content, null, cancellationToken).ConfigureAwait(false);
             string raw;
             try
             {
