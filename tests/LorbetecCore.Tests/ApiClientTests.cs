@@ -6,24 +6,6 @@ namespace Lorbetec.Core.Tests;
 
 public class ApiClientTests
 {
-    private sealed class MemoryStore : ITokenStore
-    {
-        public StoredTokens? Tokens;
-        public bool FailSave;
-        public Task<StoredTokens?> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(Tokens);
-        public Task SaveAsync(StoredTokens tokens, CancellationToken cancellationToken = default)
-        {
-            if (FailSave) throw new IOException("vault locked");
-            Tokens = tokens;
-            return Task.CompletedTask;
-        }
-        public Task ClearAsync(CancellationToken cancellationToken = default)
-        {
-            Tokens = null;
-            return Task.CompletedTask;
-        }
-    }
-
     private sealed record Sent(string Method, string Url, string? Bearer, string Body, HttpRequestMessage Request);
 
     private sealed class FakeServer : HttpMessageHandler
