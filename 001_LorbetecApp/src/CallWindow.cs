@@ -304,13 +304,13 @@ public sealed class CallWindow : Window
 
     private void Paint()
     {
-        var live = _session.Phone.Calls.Where(call => call.Phase != PhoneCall.Ended).ToList();
+        var live = _session.Phone.Calls.Where(call => call.Phase != SipPhone.Ended).ToList();
         // A ringing call comes first; a finished call shows only while no other is left.
-        var finished = _session.Phone.Calls.FirstOrDefault(call => call.Phase == PhoneCall.Ended);
+        var finished = _session.Phone.Calls.FirstOrDefault(call => call.Phase == SipPhone.Ended);
         // Pick order: a ringing call first, then one not on hold, then any live call, and a
         // finished call only when nothing is live. Two held calls fall to the third choice, so the
         // window never goes blank while a call still exists.
-        var call = live.FirstOrDefault(item => item.Phase == PhoneCall.Incoming)
+        var call = live.FirstOrDefault(item => item.Phase == SipPhone.Incoming)
             ?? live.FirstOrDefault(item => !item.Held)
             ?? live.FirstOrDefault() ?? finished;
         _current = call;
@@ -332,8 +332,8 @@ public sealed class CallWindow : Window
             _transfer.Visibility = Visibility.Collapsed;
         }
 
-        var incoming = call.Phase == PhoneCall.Incoming;
-        var ended = call.Phase == PhoneCall.Ended;
+        var incoming = call.Phase == SipPhone.Incoming;
+        var ended = call.Phase == SipPhone.Ended;
         // Only a ringing call keeps the window topmost. The check avoids setting the property
         // again on every one-second tick.
         if (Topmost != incoming)
@@ -360,7 +360,7 @@ public sealed class CallWindow : Window
         _end.Visibility = incoming || ended || _keypad ? Visibility.Collapsed : Visibility.Visible;
         // Swap and merge only make sense with at least two connected calls. Ringing, calling or
         // connecting calls do not count.
-        _pair.Visibility = live.Count(item => item.Phase == PhoneCall.Active) >= 2
+        _pair.Visibility = live.Count(item => item.Phase == SipPhone.Active) >= 2
             ? Visibility.Visible : Visibility.Collapsed;
         _split.Visibility = _session.Phone.Conference ? Visibility.Visible : Visibility.Collapsed;
 
@@ -376,9 +376,9 @@ public sealed class CallWindow : Window
             : live.FirstOrDefault(item => item.Id != consult);
         _complete.Visibility = held is not null && !incoming && !ended && !_keypad
             ? Visibility.Visible : Visibility.Collapsed;
-        _complete.IsEnabled = held?.Phase == PhoneCall.Active;
+        _complete.IsEnabled = held?.Phase == SipPhone.Active;
 
-        var talking = call.Phase == PhoneCall.Active;
+        var talking = call.Phase == SipPhone.Active;
         _mute.SetActive(_session.Phone.Muted);
         _hold.SetActive(call.Held);
         _hold.SetEnabled(talking);
@@ -396,7 +396,7 @@ public sealed class CallWindow : Window
     /// its progress.</summary>
     private static string PhaseText(PhoneCall call)
     {
-        if (call.Phase == PhoneCall.Ended)
+        if (call.Phase == SipPhone.Ended)
             return call.EndKind switch
             {
                 PhoneCall.Deceived => Loc.Current["call.endReasons.insecure"],
@@ -404,18 +404,18 @@ public sealed class CallWindow : Window
                 PhoneCall.Failed => Loc.Current["call.endReasons.failed"],
                 _ => Loc.Current["call.ended"],
             };
-        if (call.Phase == PhoneCall.Active && call.Held)
+        if (call.Phase == SipPhone.Active && call.Held)
             return Loc.Current["call.onHold"];
-        if (call.Phase == PhoneCall.Active)
+        if (call.Phase == SipPhone.Active)
             return call.ConnectedAt is { } connected
                 ? PhoneFormat.Duration((int)(DateTimeOffset.Now - connected).TotalSeconds)
                 : Loc.Current["call.connecting"];
         return call.Phase switch
         {
-            PhoneCall.Incoming => Loc.Current["call.incoming"],
-            PhoneCall.Calling => Loc.Current["call.calling"],
-            PhoneCall.Ringing => Loc.Current["call.ringing"],
-            PhoneCall.Connecting => Loc.Current["call.connecting"],
+            SipPhone.Incoming => Loc.Current["call.incoming"],
+            SipPhone.Calling => Loc.Current["call.calling"],
+            SipPhone.Ringing => Loc.Current["call.ringing"],
+            SipPhone.Connecting => Loc.Current["call.connecting"],
             _ => "",
         };
     }
@@ -427,7 +427,7 @@ public sealed class CallWindow : Window
         // The other call is looked up again at click time rather than taken from the last repaint,
         // since calls may have ended in between. If none is left, nothing happens.
         var held = _session.Phone.Calls.FirstOrDefault(call =>
-            call.Id != original && call.Phase != PhoneCall.Ended);
+            call.Id != original && call.Phase != SipPhone.Ended);
         if (held is null)
             return;
         _session.Phone.CompleteTransfer(original, held.Id);
@@ -449,9 +449,9 @@ public sealed class CallWindow : Window
     /// </summary>
     private void Act(Action<PhoneCall> action)
     {
-        var call = _current is not null && _current.Phase != PhoneCall.Ended
+        var call = _current is not null && _current.Phase != SipPhone.Ended
             ? _current
-            : _session.Phone.Calls.FirstOrDefault(item => item.Phase != PhoneCall.Ended);
+            : _session.Phone.Calls.FirstOrDefault(item => item.Phase != SipPhone.Ended);
         if (call is not null)
             action(call);
     }
@@ -475,7 +475,7 @@ public sealed class CallWindow : Window
         // copied first because hanging up can change the calls collection while it is being
         // walked.
         if (_session.Phone.Conference)
-            foreach (var call in _session.Phone.Calls.Where(call => call.Phase != PhoneCall.Ended).ToList())
+            foreach (var call in _session.Phone.Calls.Where(call => call.Phase != SipPhone.Ended).ToList())
                 _session.Phone.Hangup(call.Id);
         else
             Act(call => _session.Phone.Hangup(call.Id));
@@ -621,8 +621,8 @@ public sealed class CallWindow : Window
             var number = box.Text.Trim();
             if (number.Length == 0)
                 return;
-            if ((_session.Phone.Calls.FirstOrDefault(call => call.Id == _transferFor && call.Phase != PhoneCall.Ended)
-                ?? _session.Phone.Calls.FirstOrDefault(call => call.Phase != PhoneCall.Ended)) is not { } call)
+            if ((_session.Phone.Calls.FirstOrDefault(call => call.Id == _transferFor && call.Phase != SipPhone.Ended)
+                ?? _session.Phone.Calls.FirstOrDefault(call => call.Phase != SipPhone.Ended)) is not { } call)
                 return;
             _session.Phone.Transfer(call.Id, DialRules.Rewrite(number));
             _transfer.Visibility = Visibility.Collapsed;
@@ -658,24 +658,24 @@ public sealed class CallWindow : Window
             var number = box.Text.Trim();
             if (number.Length == 0)
                 return;
-            if ((_session.Phone.Calls.FirstOrDefault(call => call.Id == _transferFor && call.Phase != PhoneCall.Ended)
-                ?? _session.Phone.Calls.FirstOrDefault(call => call.Phase != PhoneCall.Ended)) is not { } call)
+            if ((_session.Phone.Calls.FirstOrDefault(call => call.Id == _transferFor && call.Phase != SipPhone.Ended)
+                ?? _session.Phone.Calls.FirstOrDefault(call => call.Phase != SipPhone.Ended)) is not { } call)
                 return;
             _consultFor = call.Id;
             _session.Phone.Hold(call.Id, true);
-            _session.Phone.Dial(DialRules.Rewrite(number));
+            _session.Phone.Dial(DialRules.Rewrite(number)!, HideMyNumber.Applies(_session.Settings.HideMyNumber, number));
             _transfer.Visibility = Visibility.Collapsed;
         };
         // The sheet offers completion only when a consult is underway and another live call exists
         // to join.
         if (_consultFor is { } original
-            && _session.Phone.Calls.Any(call => call.Id != original && call.Phase != PhoneCall.Ended))
+            && _session.Phone.Calls.Any(call => call.Id != original && call.Phase != SipPhone.Ended))
         {
             var join = SheetButton(Loc.Current["call.completeTransfer"], Gray);
             join.Click += (_, _) =>
             {
                 if (_session.Phone.Calls.FirstOrDefault(call =>
-                        call.Id != original && call.Phase != PhoneCall.Ended) is { } held)
+                        call.Id != original && call.Phase != SipPhone.Ended) is { } held)
                     _session.Phone.CompleteTransfer(original, held.Id);
                 _transfer.Visibility = Visibility.Collapsed;
             };
@@ -925,7 +925,7 @@ public sealed class CallWindow : Window
     }
 
     /// <summary>The softphone's own name.</summary>
-    private static string ProductTitle()
+    internal static string ProductTitle()
     {
         return "BrameNex";
     }

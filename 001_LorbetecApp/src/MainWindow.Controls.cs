@@ -9,10 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Lorbetec.App.Controls;
-using Lorbetec.App.Dialogs;
 using Lorbetec.App.Services;
-using Lorbetec.App.Util;
 using Lorbetec.Core.Api;
 using Lorbetec.Core.Phone;
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -101,7 +102,7 @@ internal static class SipNative
     /// <summary>
     /// Native flags are passed as ints, with 1 for true and 0 for false.
     /// </summary>
-    public static int OptionsFailures(bool reset) => sip_options_failures(reset ? 1 : 0);
+    public static int OptionsFailures(bool clear) => sip_options_failures(clear ? 1 : 0);
     public static int IpChange() => sip_ip_change();
     public static int Dial(string target, bool anonymous) => WithUtf8(target, w => sip_dial(w, anonymous ? 1 : 0));
     public static int Answer(int id) => sip_answer(id);

@@ -3,11 +3,9 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Windows.Threading;
 
-using Lorbetec.App.Components;
 using Lorbetec.App.Services;
 using Lorbetec.Core.Logging;
 using Lorbetec.Core.Phone;
-using Lorbetec.Core.Windows;
 
 using MediaPlayer = System.Windows.Media.MediaPlayer;
 using Path = System.IO.Path;

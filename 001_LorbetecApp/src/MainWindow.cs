@@ -1,0 +1,300 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
+using Lorbetec.App.Services;
+using Lorbetec.Core.Api;
+using Lorbetec.Core.Phone;
+
+namespace Lorbetec.App;
+
+/// <summary>The main window. It shows one <see cref="AppScreen"/> at a time: Welcome on the first
+/// run, Pair or Login to sign in, then the Shell with a bar of <see cref="AppSection"/>'s
+/// sections.</summary>
+public sealed class MainWindow : Window
+{
+    private static readonly Dictionary<AppSection, string> Glyphs = new()
+    {
+        [AppSection.Stations] = "\uE716",
+        [AppSection.Recents] = "\uE81C",
+        [AppSection.Keypad] = "\uE75F",
+        [AppSection.Messages] = "\uE8BD",
+        [AppSection.Chat] = "\uE8F2",
+        [AppSection.Contacts] = "\uE77B",
+        [AppSection.Mic] = "\uE720",
+        [AppSection.Settings] = "\uE713",
+    };
+
+    private readonly Session _session;
+    private readonly Dictionary<AppSection, FrameworkElement> _places = new();
+    private readonly DispatcherTimer _returnClock = new() { Interval = TimeSpan.FromSeconds(1) };
+    private readonly Border _place = new();
+    private readonly StackPanel _bar = new() { Margin = new Thickness(6, 10, 6, 10) };
+    private readonly Border _return = new() { Padding = new Thickness(12, 8, 12, 8), Cursor = Cursors.Hand, Visibility = Visibility.Collapsed };
+    private readonly TextBlock _returnText = new() { Foreground = System.Windows.Media.Brushes.White, FontWeight = FontWeights.SemiBold };
+
+    public MainWindow(Session session, string? pairingCode)
+    {
+        _session = session;
+        Title = CallWindow.ProductTitle();
+        Width = 460;
+        Height = 680;
+        MinWidth = 380;
+        MinHeight = 520;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        SetResourceReference(BackgroundProperty, "Bg");
+        SetResourceReference(ForegroundProperty, "Fg");
+
+        _return.SetResourceReference(Border.BackgroundProperty, "Online");
+        _return.Child = _returnText;
+        _return.MouseLeftButtonUp += (_, _) => _session.CallWindow.BringToFront();
+        _returnClock.Tick += (_, _) => RefreshReturn();
+
+        session.SectionRequested += section =>
+        {
+            if (Screen == AppScreen.Shell)
+                ShowSection(section);
+        };
+        session.ReturnChanged += RefreshReturn;
+        session.Phone.Changed += RefreshReturn;
+        session.Expired += () => ShowScreen(AppScreen.Login);
+        Activated += (_, _) => RefreshReturn();
+        Deactivated += (_, _) => RefreshReturn();
+        Open(pairingCode);
+    }
+
+    public AppScreen Screen { get; private set; }
+    public AppSection Section { get; private set; }
+
+    /// <summary>The first screen: Pair for a pairing link the app was started with, Welcome on the
+    /// first run, the Shell while tokens are stored, else Login.</summary>
+    private async void Open(string? pairingCode)
+    {
+        if (pairingCode is not null)
+            ShowScreen(AppScreen.Pair, pairingCode);
+        else if (!_session.Settings.FirstRunDone)
+            ShowScreen(AppScreen.Welcome);
+        else if (await _session.Secrets.LoadAsync() is null)
+            ShowScreen(AppScreen.Login);
+        else
+            await EnterShell(_session.StartAsync);
+    }
+
+    public void ShowScreen(AppScreen screen, string? code = null)
+    {
+        Screen = screen;
+        Content = screen switch
+        {
+            AppScreen.Welcome => Welcome(),
+            AppScreen.Pair => Pair(code),
+            AppScreen.Login => Login(),
+            _ => Shell(),
+        };
+    }
+
+    public void ShowSection(AppSection section)
+    {
+        Section = section;
+        if (!_places.TryGetValue(section, out var place))
+            _places[section] = place = Place(section);
+        _place.Child = place;
+        foreach (var tab in _bar.Children.OfType<Button>())
+            tab.Opacity = Equals(tab.Tag, section) ? 1 : 0.55;
+    }
+
+    /// <summary>The bar back to the call window: shown while a call is live and the call window is
+    /// not the active one, with the call's running time.</summary>
+    private void RefreshReturn()
+    {
+        var show = Screen == AppScreen.Shell && _session.Phone.InCall && !_session.CallWindow.IsCallKey;
+        _return.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+        _returnText.Text = $"{Loc.Current["call.return"]}  {_session.Phone.Elapsed()}";
+        if (show)
+            _returnClock.Start();
+        else
+            _returnClock.Stop();
+    }
+
+    private FrameworkElement Welcome()
+    {
+        var panel = Column();
+        panel.Children.Add(Heading(CallWindow.ProductTitle()));
+        panel.Children.Add(Line(Loc.Current["welcome.body"]));
+        panel.Children.Add(Action(Loc.Current["welcome.pair"], () => LeaveWelcome(AppScreen.Pair)));
+        panel.Children.Add(Link(Loc.Current["welcome.login"], () => LeaveWelcome(AppScreen.Login)));
+        return panel;
+    }
+
+    private void LeaveWelcome(AppScreen next)
+    {
+        _session.Settings.FirstRunDone = true;
+        _session.Settings.Save();
+        ShowScreen(next);
+    }
+
+    /// <summary>A code, or a whole pairing link pasted, from the account's web page.</summary>
+    private FrameworkElement Pair(string? code)
+    {
+        var panel = Column();
+        panel.Children.Add(Heading(Loc.Current["pair.title"]));
+        panel.Children.Add(Line(Loc.Current["pair.hint"]));
+        var box = new TextBox { Text = code ?? "", Margin = new Thickness(0, 12, 0, 0) };
+        panel.Children.Add(box);
+        var error = Error();
+        panel.Children.Add(error);
+        panel.Children.Add(Action(Loc.Current["pair.submit"], async () =>
+        {
+            var text = box.Text.Trim();
+            var normalized = PairingCode.FromPairingUri(text) ?? PairingCode.Normalize(text);
+            if (text.Length == 0 || normalized is null)
+            {
+                error.Text = Loc.Current[text.Length == 0 ? "pair.empty" : "pair.invalid"];
+                return;
+            }
+            await SignIn(error, "pair.invalid", () => _session.Api.PairAsync(normalized, _session.Secrets.DeviceUuid(), Environment.MachineName));
+        }));
+        panel.Children.Add(Link(Loc.Current["pair.useLogin"], () => ShowScreen(AppScreen.Login)));
+        return panel;
+    }
+
+    private FrameworkElement Login()
+    {
+        var panel = Column();
+        panel.Children.Add(Heading(Loc.Current["login.title"]));
+        panel.Children.Add(Line(Loc.Current["login.account"]));
+        var account = new TextBox { Margin = new Thickness(0, 4, 0, 0) };
+        panel.Children.Add(account);
+        panel.Children.Add(Line(Loc.Current["login.password"]));
+        var password = new PasswordBox { Margin = new Thickness(0, 4, 0, 0) };
+        panel.Children.Add(password);
+        var error = Error();
+        panel.Children.Add(error);
+        panel.Children.Add(Action(Loc.Current["login.submit"], async () =>
+        {
+            if (account.Text.Trim().Length == 0 || password.Password.Length == 0)
+            {
+                error.Text = Loc.Current["login.empty"];
+                return;
+            }
+            await SignIn(error, "login.invalid", () => _session.Api.LoginAsync(account.Text.Trim(), password.Password, _session.Secrets.DeviceUuid(), Environment.MachineName));
+        }));
+        panel.Children.Add(Link(Loc.Current["login.usePair"], () => ShowScreen(AppScreen.Pair)));
+        return panel;
+    }
+
+    /// <summary>Asks for the tokens; a refusal shows in the screen's own text, and once they are
+    /// there the Shell opens and the account starts.</summary>
+    private async Task SignIn(TextBlock error, string refusedKey, Func<Task<TokenPair>> ask)
+    {
+        error.Text = "";
+        TokenPair pair;
+        try
+        {
+            pair = await ask();
+        }
+        catch (Exception failure)
+        {
+            DiagnosticLog.Write("sign-in", failure);
+            error.Text = Loc.Current[failure is ApiError { Kind: ApiErrorKind.Unauthorized } ? refusedKey : "common.error"];
+            return;
+        }
+        await EnterShell(() => _session.SignInAsync(pair));
+    }
+
+    /// <summary>Shows the Shell, then starts the account. A failure to start leaves the Shell up
+    /// and is logged; a refused session has already sent the window back to Login.</summary>
+    private async Task EnterShell(Func<Task> start)
+    {
+        ShowScreen(AppScreen.Shell);
+        try
+        {
+            await start();
+        }
+        catch (Exception failure)
+        {
+            DiagnosticLog.Write("start", failure);
+        }
+    }
+
+    private FrameworkElement Shell()
+    {
+        _places.Clear();
+        _bar.Children.Clear();
+        foreach (var (section, glyph) in Glyphs)
+        {
+            var face = new StackPanel();
+            face.Children.Add(Ui.Glyph(glyph, 20, "Fg"));
+            face.Children.Add(new TextBlock { Text = Loc.Current[SectionKey(section)], FontSize = 10, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 3, 0, 0) });
+            var tab = new Button { Content = face, Tag = section, Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(4, 8, 4, 8), Cursor = Cursors.Hand };
+            tab.SetResourceReference(ForegroundProperty, "Fg");
+            tab.Click += (_, _) => ShowSection(section);
+            _bar.Children.Add(tab);
+        }
+
+        var shell = new DockPanel();
+        var side = new Border { Child = _bar, Width = 76 };
+        side.SetResourceReference(Border.BackgroundProperty, "Field");
+        DockPanel.SetDock(side, Dock.Left);
+        shell.Children.Add(side);
+        DetachReturn();
+        DockPanel.SetDock(_return, Dock.Top);
+        shell.Children.Add(_return);
+        DetachPlace();
+        shell.Children.Add(_place);
+        ShowSection(Section);
+        RefreshReturn();
+        return shell;
+    }
+
+    /// <summary>A section's place; each section's own issue fills it.</summary>
+    private static FrameworkElement Place(AppSection section)
+    {
+        var place = Column();
+        place.VerticalAlignment = VerticalAlignment.Top;
+        place.Children.Add(Heading(Loc.Current[SectionKey(section)]));
+        return place;
+    }
+
+    private static string SectionKey(AppSection section) => "section." + section.ToString().ToLowerInvariant();
+
+    // The bar and the place outlive one Shell; they leave the old one before joining the new.
+    private void DetachReturn() => (_return.Parent as Panel)?.Children.Remove(_return);
+    private void DetachPlace() => (_place.Parent as Panel)?.Children.Remove(_place);
+
+    private static StackPanel Column() => new() { Margin = new Thickness(32), VerticalAlignment = VerticalAlignment.Center };
+
+    private static TextBlock Heading(string text) => new() { Text = text, FontSize = 24, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 8) };
+
+    private static TextBlock Line(string text) => new() { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+
+    private static TextBlock Error()
+    {
+        var error = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+        error.SetResourceReference(TextBlock.ForegroundProperty, "Hangup");
+        return error;
+    }
+
+    /// <summary>The screen's main button; it stays disabled while its work runs, and Enter presses it.</summary>
+    private static Button Action(string text, Func<Task> click)
+    {
+        var button = new Button { Content = text, IsDefault = true, Padding = new Thickness(16, 8, 16, 8), Margin = new Thickness(0, 16, 0, 0), Foreground = System.Windows.Media.Brushes.White, BorderThickness = new Thickness(0), Cursor = Cursors.Hand };
+        button.SetResourceReference(BackgroundProperty, "Accent");
+        button.Click += async (_, _) =>
+        {
+            button.IsEnabled = false;
+            try { await click(); }
+            finally { button.IsEnabled = true; }
+        };
+        return button;
+    }
+
+    private static Button Action(string text, Action click) => Action(text, () => { click(); return Task.CompletedTask; });
+
+    private static Button Link(string text, Action click)
+    {
+        var link = new Button { Content = text, Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0), Margin = new Thickness(0, 10, 0, 0), Cursor = Cursors.Hand };
+        link.SetResourceReference(ForegroundProperty, "Accent");
+        link.Click += (_, _) => click();
+        return link;
+    }
+}

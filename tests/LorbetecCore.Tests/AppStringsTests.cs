@@ -1,0 +1,31 @@
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace Lorbetec.Core.Tests;
+
+/// The app's strings file, read the way its Loc reads it: a key missing there shows as the bare key.
+public class AppStringsTests
+{
+    private static string App(string path)
+    {
+        string folder = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(folder, "Lorbetec.sln"))) folder = Path.GetDirectoryName(folder)!;
+        return Path.Combine(folder, "001_LorbetecApp", path);
+    }
+
+    [Fact]
+    public void EveryKeyTheAppAsksForIsThereInFrenchEnglishAndSpanish()
+    {
+        using JsonDocument strings = JsonDocument.Parse(File.ReadAllText(App("Resources/strings.json")));
+        IEnumerable<string> asked = Directory.GetFiles(App("src"), "*.cs", SearchOption.AllDirectories)
+            .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"Loc\.Current\[""([^""]+)""\]").Select(m => m.Groups[1].Value))
+            .Distinct();
+
+        foreach (string language in new[] { "fr", "en", "es" })
+        {
+            JsonElement table = strings.RootElement.GetProperty(language);
+            Assert.All(asked, key => Assert.True(table.TryGetProperty(key, out _), $"{language} lacks {key}"));
+            Assert.Equal(strings.RootElement.GetProperty("fr").EnumerateObject().Count(), table.EnumerateObject().Count());
+        }
+    }
+}
