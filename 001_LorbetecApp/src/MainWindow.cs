@@ -120,7 +120,7 @@ public sealed class MainWindow : Window
         var panel = Column();
         panel.Children.Add(Heading(CallWindow.ProductTitle()));
         panel.Children.Add(Line(Loc.Current["welcome.body"]));
-        panel.Children.Add(Action(Loc.Current["welcome.pair"], () => LeaveWelcome(AppScreen.Pair)));
+        panel.Children.Add(Primary(Loc.Current["welcome.pair"], () => LeaveWelcome(AppScreen.Pair)));
         panel.Children.Add(Link(Loc.Current["welcome.login"], () => LeaveWelcome(AppScreen.Login)));
         return panel;
     }
@@ -142,7 +142,7 @@ public sealed class MainWindow : Window
         panel.Children.Add(box);
         var error = Error();
         panel.Children.Add(error);
-        panel.Children.Add(Action(Loc.Current["pair.submit"], async () =>
+        panel.Children.Add(Primary(Loc.Current["pair.submit"], async () =>
         {
             var text = box.Text.Trim();
             var normalized = PairingCode.FromPairingUri(text) ?? PairingCode.Normalize(text);
@@ -169,7 +169,7 @@ public sealed class MainWindow : Window
         panel.Children.Add(password);
         var error = Error();
         panel.Children.Add(error);
-        panel.Children.Add(Action(Loc.Current["login.submit"], async () =>
+        panel.Children.Add(Primary(Loc.Current["login.submit"], async () =>
         {
             if (account.Text.Trim().Length == 0 || password.Password.Length == 0)
             {
@@ -275,7 +275,7 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>The screen's main button; it stays disabled while its work runs, and Enter presses it.</summary>
-    private static Button Action(string text, Func<Task> click)
+    private static Button Primary(string text, Func<Task> click)
     {
         var button = new Button { Content = text, IsDefault = true, Padding = new Thickness(16, 8, 16, 8), Margin = new Thickness(0, 16, 0, 0), Foreground = System.Windows.Media.Brushes.White, BorderThickness = new Thickness(0), Cursor = Cursors.Hand };
         button.SetResourceReference(BackgroundProperty, "Accent");
@@ -288,7 +288,7 @@ public sealed class MainWindow : Window
         return button;
     }
 
-    private static Button Action(string text, Action click) => Action(text, () => { click(); return Task.CompletedTask; });
+    private static Button Primary(string text, Action click) => Primary(text, () => { click(); return Task.CompletedTask; });
 
     private static Button Link(string text, Action click)
     {

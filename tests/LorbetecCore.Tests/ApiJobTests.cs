@@ -185,6 +185,18 @@ public class ApiJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ChatThreadsArePagedPastTheFirstTwoHundred()
+    {
+        await SignInAsync(_api);
+        for (int i = 0; i < 200; i++) await _api.CreateGroupAsync("Groupe " + i, ["2"]);
+
+        ChatThreadsPage page = await _api.ThreadsAsync();
+        Assert.Equal(201, page.Threads.Select(t => t.Id).Distinct().Count());
+        Assert.Equal("70", page.Threads[^1].Id);
+        Assert.Equal(365, page.Retention.MessagesDays);
+    }
+
+    [Fact]
     public async Task ContactsAreCreatedEditedAndDeleted()
     {
         await SignInAsync(_api);
