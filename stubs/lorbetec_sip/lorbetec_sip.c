@@ -150,8 +150,6 @@ SIP_API int SIP_CALL sip_dial(const char *target, int anonymous)
 {
     int id;
     (void)anonymous;
-    if (!registered)
-        return -1;
     for (id = 0; id < MAX_CALLS && calls[id].used; id++)
         ;
     if (id == MAX_CALLS)
