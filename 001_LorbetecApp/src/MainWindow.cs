@@ -58,8 +58,6 @@ public sealed class MainWindow : Window
         session.ReturnChanged += RefreshReturn;
         session.Phone.Changed += RefreshReturn;
         session.Expired += () => ShowScreen(AppScreen.Login);
-        Activated += (_, _) => RefreshReturn();
-        Deactivated += (_, _) => RefreshReturn();
         Open(pairingCode);
     }
 

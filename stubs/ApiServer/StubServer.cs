@@ -422,7 +422,7 @@ public static class StubServer
 
     internal static JsonNode? Copy(JsonNode? node) => node?.DeepClone();
 
-    private static JsonNode? Find(JsonArray items, string? id) => items.FirstOrDefault(i => Text(i!["id"]) == id);
+    internal static JsonNode? Find(JsonArray items, string? id) => items.FirstOrDefault(i => Text(i!["id"]) == id);
 
     private static IResult Remove(JsonArray items, string id)
     {
@@ -559,7 +559,7 @@ public sealed class StubState
     public JsonObject ThreadView(JsonNode thread)
     {
         JsonArray members = new(thread["member_ids"]!.AsArray()
-            .Select(id => StubServer.Copy(List("peers").FirstOrDefault(p => StubServer.Text(p!["id"]) == StubServer.Text(id)))).ToArray());
+            .Select(id => StubServer.Copy(StubServer.Find(List("peers"), StubServer.Text(id)))).ToArray());
         JsonNode? last = thread["messages"]!.AsArray().LastOrDefault();
         return new JsonObject
         {
@@ -597,7 +597,7 @@ public sealed class StubState
         return new JsonObject
         {
             ["id"] = StubServer.Text(message["id"]),
-            ["sender_name"] = StubServer.Text((mine ? account : List("peers").FirstOrDefault(p => StubServer.Text(p!["id"]) == sender))?["name"]),
+            ["sender_name"] = StubServer.Text((mine ? account : StubServer.Find(List("peers"), sender))?["name"]),
             ["mine"] = mine,
             ["kind"] = StubServer.Text(message["kind"]),
             ["body"] = StubServer.Text(message["body"]),
