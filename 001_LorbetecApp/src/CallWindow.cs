@@ -663,7 +663,7 @@ public sealed class CallWindow : Window
                 return;
             _consultFor = call.Id;
             _session.Phone.Hold(call.Id, true);
-            _session.Phone.Dial(DialRules.Rewrite(number)!, HideMyNumber.Applies(_session.Settings.HideMyNumber, number));
+            _session.Dial(number);
             _transfer.Visibility = Visibility.Collapsed;
         };
         // The sheet offers completion only when a consult is underway and another live call exists

@@ -32,6 +32,7 @@ public sealed class MainWindow : Window
     private readonly StackPanel _bar = new() { Margin = new Thickness(6, 10, 6, 10) };
     private readonly Border _return = new() { Padding = new Thickness(12, 8, 12, 8), Cursor = Cursors.Hand, Visibility = Visibility.Collapsed };
     private readonly TextBlock _returnText = new() { Foreground = System.Windows.Media.Brushes.White, FontWeight = FontWeights.SemiBold };
+    private readonly TextBlock _registration = new() { FontSize = 12, Margin = new Thickness(32, 12, 32, 0) };
 
     public MainWindow(Session session, string? pairingCode)
     {
@@ -49,6 +50,13 @@ public sealed class MainWindow : Window
         _return.Child = _returnText;
         _return.MouseLeftButtonUp += (_, _) => _session.CallWindow.BringToFront();
         _returnClock.Tick += (_, _) => RefreshReturn();
+        _registration.SetResourceReference(TextBlock.ForegroundProperty, "Secondary");
+        _registration.Text = Loc.Current[Registration.StringKey(RegistrationKind.Offline)];
+        session.Phone.RegistrationChanged += (active, sipStatus, pjsipStatus) =>
+            _registration.Text = Loc.Current[Registration.StringKey(Registration.Map(active, sipStatus, pjsipStatus))];
+        // A tel: link opens on the keypad, its number in the field.
+        if (session.PendingDial is not null)
+            Section = AppSection.Keypad;
 
         session.SectionRequested += section =>
         {
@@ -237,6 +245,8 @@ public sealed class MainWindow : Window
         DetachReturn();
         DockPanel.SetDock(_return, Dock.Top);
         shell.Children.Add(_return);
+        DockPanel.SetDock(_registration, Dock.Top);
+        shell.Children.Add(_registration);
         DetachPlace();
         shell.Children.Add(_place);
         ShowSection(Section);
@@ -244,13 +254,73 @@ public sealed class MainWindow : Window
         return shell;
     }
 
+    private FrameworkElement Place(AppSection section) => section switch
+    {
+        AppSection.Keypad => Keypad(),
+        _ => Blank(section),
+    };
+
     /// <summary>A section's place; each section's own issue fills it.</summary>
-    private static FrameworkElement Place(AppSection section)
+    private static FrameworkElement Blank(AppSection section)
     {
         var place = Column();
         place.VerticalAlignment = VerticalAlignment.Top;
         place.Children.Add(Heading(Loc.Current[SectionKey(section)]));
         return place;
+    }
+
+    /// <summary>The dial pad: digits typed, pressed or pasted, the last number dialled, and the call
+    /// button, which is the hook switch while a call rings, or is live with nothing typed.</summary>
+    private FrameworkElement Keypad()
+    {
+        var panel = Column();
+        panel.VerticalAlignment = VerticalAlignment.Top;
+        var field = new TextBox { Text = _session.PendingDial ?? "", MaxLength = DialRules.MaxLength, FontSize = 22, HorizontalContentAlignment = HorizontalAlignment.Center };
+        // A paste keeps only what can be dialled, so a number copied from a sentence arrives clean.
+        DataObject.AddPastingHandler(field, (_, e) =>
+        {
+            e.CancelCommand();
+            if (DialRules.FromClipboard(e.DataObject.GetData(DataFormats.UnicodeText) as string) is { } pasted)
+                field.Text = DialRules.Append(field.Text, pasted);
+            field.CaretIndex = field.Text.Length;
+        });
+        panel.Children.Add(field);
+        var last = Link("", () => field.Text = _session.Settings.LastDialed);
+        panel.Children.Add(last);
+
+        var pad = new System.Windows.Controls.Primitives.UniformGrid { Columns = 3, Margin = new Thickness(0, 8, 0, 0) };
+        foreach (var key in "123456789*0#")
+        {
+            var digit = new Button { Content = key.ToString(), FontSize = 20, Padding = new Thickness(0, 10, 0, 10), Margin = new Thickness(4), BorderThickness = new Thickness(0), Cursor = Cursors.Hand };
+            digit.SetResourceReference(BackgroundProperty, "Field");
+            digit.SetResourceReference(ForegroundProperty, "Fg");
+            digit.Click += (_, _) => field.Text = DialRules.Append(field.Text, key.ToString());
+            pad.Children.Add(digit);
+        }
+        panel.Children.Add(pad);
+
+        bool Hook() => _session.Phone.HasIncoming || (_session.Phone.InCall && field.Text.Trim().Length == 0);
+        var call = Primary(Loc.Current["keypad.call"], () =>
+        {
+            if (Hook())
+                _session.Phone.HookSwitch();
+            else if (field.Text.Trim().Length > 0)
+                _session.Dial(field.Text);
+        });
+        panel.Children.Add(call);
+
+        void Paint()
+        {
+            var hook = Hook();
+            call.Content = Loc.Current[!hook ? "keypad.call" : _session.Phone.HasIncoming ? "call.answer" : "call.hangup"];
+            call.SetResourceReference(BackgroundProperty, hook && !_session.Phone.HasIncoming ? "Hangup" : "Online");
+            last.Content = $"{Loc.Current["keypad.last"]}  {PhoneFormat.Display(_session.Settings.LastDialed)}";
+            last.Visibility = _session.Settings.LastDialed.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+        field.TextChanged += (_, _) => Paint();
+        _session.Phone.Changed += Paint;
+        Paint();
+        return panel;
     }
 
     private static string SectionKey(AppSection section) => "section." + section.ToString().ToLowerInvariant();

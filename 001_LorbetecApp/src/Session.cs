@@ -30,7 +30,25 @@ public sealed class Session
         }));
         Phone = new SipPhone(dispatcher);
         CallWindow = new CallWindow(this);
+        // A new or incoming call brings the call window forward; it hides itself once no call is left.
+        Phone.Changed += () =>
+        {
+            if (Phone.LiveCount > _liveCalls)
+                CallWindow.BringToFront();
+            _liveCalls = Phone.LiveCount;
+        };
+        // A tel: link's number waits for the phone to be registered.
+        Phone.RegistrationChanged += (active, sipStatus, pjsipStatus) =>
+        {
+            if (Registration.Map(active, sipStatus, pjsipStatus) == RegistrationKind.Online && PendingDial is { } number)
+            {
+                PendingDial = null;
+                Dial(number);
+            }
+        };
     }
+
+    private int _liveCalls;
 
     public UserSettings Settings { get; }
     internal SecretStore Secrets { get; } = new();
@@ -50,6 +68,19 @@ public sealed class Session
 
     /// <summary>The server refused the session; the phone has stopped.</summary>
     public event Action? Expired;
+
+    /// <summary>Every dial in the app, from the keypad or a list, with one rule set: the number
+    /// rewritten for the gateway, withheld when hide-my-number applies, and kept as the last
+    /// number.</summary>
+    public int Dial(string number)
+    {
+        var target = DialRules.Rewrite(number.Trim());
+        if (string.IsNullOrEmpty(target))
+            return -1;
+        Settings.LastDialed = number.Trim();
+        Settings.Save();
+        return Phone.Dial(target, HideMyNumber.Applies(Settings.HideMyNumber, target));
+    }
 
     public void Select(AppSection section) => SectionRequested?.Invoke(section);
 
