@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Lorbetec.App.Services;
+using Lorbetec.Core;
 using Lorbetec.Core.Api;
 using Lorbetec.Core.Phone;
 
@@ -11,7 +12,7 @@ namespace Lorbetec.App;
 /// <summary>The main window. It shows one <see cref="AppScreen"/> at a time: Welcome on the first
 /// run, Pair or Login to sign in, then the Shell with a bar of <see cref="AppSection"/>'s
 /// sections.</summary>
-public sealed class MainWindow : Window
+public sealed partial class MainWindow : Window
 {
     private static readonly Dictionary<AppSection, string> Glyphs = new()
     {
@@ -28,6 +29,7 @@ public sealed class MainWindow : Window
     private readonly Session _session;
     private readonly Dictionary<AppSection, FrameworkElement> _places = new();
     private readonly DispatcherTimer _returnClock = new() { Interval = TimeSpan.FromSeconds(1) };
+    private readonly DispatcherTimer _threadsClock = new() { Interval = TimeSpan.FromSeconds(ProductInfo.SessionCheckSeconds) };
     private readonly Border _place = new();
     private readonly StackPanel _bar = new() { Margin = new Thickness(6, 10, 6, 10) };
     private readonly Border _return = new() { Padding = new Thickness(12, 8, 12, 8), Cursor = Cursors.Hand, Visibility = Visibility.Collapsed };
@@ -38,9 +40,9 @@ public sealed class MainWindow : Window
     {
         _session = session;
         Title = CallWindow.ProductTitle();
-        Width = 460;
+        Width = 900;
         Height = 680;
-        MinWidth = 380;
+        MinWidth = 640;
         MinHeight = 520;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         SetResourceReference(BackgroundProperty, "Bg");
@@ -50,6 +52,8 @@ public sealed class MainWindow : Window
         _return.Child = _returnText;
         _return.MouseLeftButtonUp += (_, _) => _session.CallWindow.BringToFront();
         _returnClock.Tick += (_, _) => RefreshReturn();
+        _threadsClock.Tick += async (_, _) => await RefreshThreads();
+        _threadsClock.Start();
         _registration.SetResourceReference(TextBlock.ForegroundProperty, "Secondary");
         _registration.Text = Loc.Current[Registration.StringKey(RegistrationKind.Offline)];
         session.Phone.RegistrationChanged += (active, sipStatus, pjsipStatus) =>
@@ -220,6 +224,7 @@ public sealed class MainWindow : Window
         {
             DiagnosticLog.Write("start", failure);
         }
+        await RefreshThreads();
     }
 
     private FrameworkElement Shell()
@@ -240,6 +245,7 @@ public sealed class MainWindow : Window
         var shell = new DockPanel();
         var side = new Border { Child = _bar, Width = 76 };
         side.SetResourceReference(Border.BackgroundProperty, "Field");
+        ShowTabs();
         DockPanel.SetDock(side, Dock.Left);
         shell.Children.Add(side);
         DetachReturn();
@@ -257,6 +263,8 @@ public sealed class MainWindow : Window
     private FrameworkElement Place(AppSection section) => section switch
     {
         AppSection.Keypad => Keypad(),
+        AppSection.Messages => new SmsPane(_session),
+        AppSection.Chat => new ChatPane(_session),
         _ => Blank(section),
     };
 
@@ -329,7 +337,7 @@ public sealed class MainWindow : Window
     private void DetachReturn() => (_return.Parent as Panel)?.Children.Remove(_return);
     private void DetachPlace() => (_place.Parent as Panel)?.Children.Remove(_place);
 
-    private static StackPanel Column() => new() { Margin = new Thickness(32), VerticalAlignment = VerticalAlignment.Center };
+    private static StackPanel Column() => new() { Margin = new Thickness(32), MaxWidth = 460, VerticalAlignment = VerticalAlignment.Center };
 
     private static TextBlock Heading(string text) => new() { Text = text, FontSize = 24, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 8) };
 

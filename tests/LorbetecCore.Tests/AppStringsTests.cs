@@ -19,7 +19,7 @@ public class AppStringsTests
     {
         using JsonDocument strings = JsonDocument.Parse(File.ReadAllText(App("Resources/strings.json")));
         IEnumerable<string> asked = Directory.GetFiles(App("src"), "*.cs", SearchOption.AllDirectories)
-            .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"Loc\.Current\[""([^""]+)""\]").Select(m => m.Groups[1].Value))
+            .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"(?:Loc\.Current\[|errorKey = )""([^""]+)""\]?").Select(m => m.Groups[1].Value))
             // The shell shows the registration state through the key the core's rule names.
             .Concat(Enum.GetValues<RegistrationKind>().Select(Registration.StringKey))
             .Distinct();
