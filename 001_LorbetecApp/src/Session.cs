@@ -11,6 +11,8 @@ namespace Lorbetec.App;
 /// shared by the main window and the call window.</summary>
 public sealed class Session
 {
+    private int _liveCalls;
+
     public Session(UserSettings settings, Dispatcher dispatcher)
     {
         Settings = settings;
@@ -47,8 +49,6 @@ public sealed class Session
             }
         };
     }
-
-    private int _liveCalls;
 
     public UserSettings Settings { get; }
     internal SecretStore Secrets { get; } = new();
