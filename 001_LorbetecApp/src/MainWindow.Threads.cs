@@ -198,24 +198,13 @@ public sealed partial class MainWindow
             }
         }
 
-        /// <summary>Shows a thread's bubbles, newest at the bottom, and marks it read.</summary>
+        /// <summary>Shows a thread and marks it read.</summary>
         protected async Task OpenAsync(ThreadRow row)
         {
             Open = row;
             _title.Text = row.Title;
             _thread.Visibility = Visibility.Visible;
-            _error.Text = "";
-            try
-            {
-                ShowBubbles(await BubblesAsync(row));
-            }
-            catch (Exception failure)
-            {
-                DiagnosticLog.Write(CacheName, failure);
-                _error.Text = Loc.Current["common.error"];
-                return;
-            }
-            if (row.Unread == 0)
+            if (!await ReloadAsync(row) || row.Unread == 0)
                 return;
             try
             {
@@ -228,12 +217,27 @@ public sealed partial class MainWindow
             }
         }
 
-        private void ShowBubbles(IEnumerable<BubbleRow> rows)
+        /// <summary>Shows the thread's bubbles again, newest at the bottom; false when they could
+        /// not be loaded.</summary>
+        private async Task<bool> ReloadAsync(ThreadRow thread)
         {
+            _error.Text = "";
+            List<BubbleRow> rows;
+            try
+            {
+                rows = await BubblesAsync(thread);
+            }
+            catch (Exception failure)
+            {
+                DiagnosticLog.Write(CacheName, failure);
+                _error.Text = Loc.Current["common.error"];
+                return false;
+            }
             _bubbles.Children.Clear();
             foreach (var row in rows)
                 _bubbles.Children.Add(Bubble(row));
             _scroll.ScrollToEnd();
+            return true;
         }
 
         private FrameworkElement Bubble(BubbleRow row)
@@ -303,7 +307,7 @@ public sealed partial class MainWindow
                 return;
             }
             if (Open is { } row)
-                await OpenAsync(row);
+                await ReloadAsync(row);
         }
 
         private void Attach()
@@ -347,7 +351,7 @@ public sealed partial class MainWindow
             _box.Clear();
             _files.Clear();
             ShowFiles();
-            await OpenAsync(row);
+            await ReloadAsync(row);
             await RefreshAsync();
         }
 

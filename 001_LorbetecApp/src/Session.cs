@@ -74,10 +74,11 @@ public sealed class Session
     /// number.</summary>
     public int Dial(string number)
     {
-        var target = DialRules.Rewrite(number.Trim());
+        number = number.Trim();
+        var target = DialRules.Rewrite(number);
         if (string.IsNullOrEmpty(target))
             return -1;
-        Settings.LastDialed = number.Trim();
+        Settings.LastDialed = number;
         Settings.Save();
         return Phone.Dial(target, HideMyNumber.Applies(Settings.HideMyNumber, target));
     }
