@@ -149,13 +149,20 @@ internal static class MediaFetcher {
     /// <summary>Downloads a file part into a temporary folder and opens it with its shell
     /// association.</summary>
     public static async Task OpenAsync(MediaView view) {
+        string? path = await SaveAsync(view).ConfigureAwait(false);
+        if (path == null) return;
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
+    }
+
+    /// <summary>Downloads a file part into a temporary folder; null when it could not be fetched.</summary>
+    public static async Task<string?> SaveAsync(MediaView view) {
         byte[]? bytes = await BytesAsync(view.Url).ConfigureAwait(false);
-        if (bytes == null) return;
+        if (bytes == null) return null;
         string dir = Path.Combine(Path.GetTempPath(), "BrameNex");
         Directory.CreateDirectory(dir);
         string name = string.IsNullOrWhiteSpace(view.Name) ? "file" : Path.GetFileName(view.Name);
         string path = Path.Combine(dir, name);
         await File.WriteAllBytesAsync(path, bytes).ConfigureAwait(false);
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
+        return path;
     }
 }

@@ -31,17 +31,18 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Reloads the thread lists of the sections the account has, even while another
-    /// section is shown, so a new message is noticed.</summary>
-    private async Task RefreshThreads()
+    /// section is shown, so a new message is noticed, and the list of the section shown.</summary>
+    private async Task RefreshLists()
     {
         ShowTabs();
         if (Screen != AppScreen.Shell)
             return;
-        foreach (var section in ThreadSections.Where(Enabled))
+        foreach (var section in ThreadSections.Where(Enabled).Append(Section).Distinct())
         {
             if (!_places.TryGetValue(section, out var place))
                 _places[section] = place = Place(section);
-            await ((IThreadList)place).RefreshAsync();
+            if (place is IRefreshable list)
+                await list.RefreshAsync();
         }
     }
 
@@ -53,14 +54,28 @@ public sealed partial class MainWindow
             await pane.OpenNumberAsync(number);
     }
 
-    private interface IThreadList
+    /// <summary>A server time in the app's language, or nothing when it can't be read.</summary>
+    private static string When(DateTimeOffset? instant) =>
+        instant is { } at ? TorontoTime.Display(at, Loc.Current.Language, DateTimeOffset.Now) : "";
+
+    private static DateTimeOffset? Instant(string? raw)
+    {
+        try { return string.IsNullOrWhiteSpace(raw) ? null : TorontoTime.Parse(raw); }
+        catch (FormatException) { return null; }
+    }
+
+    private static TextBlock Small(string text) =>
+        new() { Text = text, FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis, Opacity = 0.75 };
+
+    /// <summary>A section whose list comes from the server.</summary>
+    private interface IRefreshable
     {
         Task RefreshAsync();
     }
 
     /// <summary>A list of threads beside the open thread's bubbles and a composer. Each kind says
     /// where its threads and bubbles come from and how a message goes out.</summary>
-    private abstract class ThreadsPane<TThread> : Grid, IThreadList
+    private abstract class ThreadsPane<TThread> : Grid, IRefreshable
     {
         private readonly StackPanel _threads = new();
         private readonly StackPanel _bubbles = new() { Margin = new Thickness(12) };
@@ -357,16 +372,6 @@ public sealed partial class MainWindow
 
         protected void LimitText(int length) => _box.MaxLength = length;
 
-        /// <summary>A server time in the app's language, or nothing when it can't be read.</summary>
-        protected static string When(DateTimeOffset? instant) =>
-            instant is { } at ? TorontoTime.Display(at, Loc.Current.Language, DateTimeOffset.Now) : "";
-
-        protected static DateTimeOffset? Instant(string? raw)
-        {
-            try { return string.IsNullOrWhiteSpace(raw) ? null : TorontoTime.Parse(raw); }
-            catch (FormatException) { return null; }
-        }
-
         /// <summary>A day divider before the first bubble of each local day.</summary>
         protected static void AddDay(List<BubbleRow> rows, DateTimeOffset? instant)
         {
@@ -376,9 +381,6 @@ public sealed partial class MainWindow
         }
 
         private static string Day(DateTime day) => day.ToString("D", CultureInfo.GetCultureInfo(Loc.Current.Language));
-
-        protected static TextBlock Small(string text) =>
-            new() { Text = text, FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis, Opacity = 0.75 };
     }
 
     /// <summary>Messages: SMS conversations by number, with their pending scheduled texts.</summary>

@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window
     private readonly Session _session;
     private readonly Dictionary<AppSection, FrameworkElement> _places = new();
     private readonly DispatcherTimer _returnClock = new() { Interval = TimeSpan.FromSeconds(1) };
-    private readonly DispatcherTimer _threadsClock = new() { Interval = TimeSpan.FromSeconds(ProductInfo.SessionCheckSeconds) };
+    private readonly DispatcherTimer _listsClock = new() { Interval = TimeSpan.FromSeconds(ProductInfo.SessionCheckSeconds) };
     private readonly Border _place = new();
     private readonly StackPanel _bar = new() { Margin = new Thickness(6, 10, 6, 10) };
     private readonly Border _return = new() { Padding = new Thickness(12, 8, 12, 8), Cursor = Cursors.Hand, Visibility = Visibility.Collapsed };
@@ -52,8 +52,8 @@ public sealed partial class MainWindow : Window
         _return.Child = _returnText;
         _return.MouseLeftButtonUp += (_, _) => _session.CallWindow.BringToFront();
         _returnClock.Tick += (_, _) => RefreshReturn();
-        _threadsClock.Tick += async (_, _) => await RefreshThreads();
-        _threadsClock.Start();
+        _listsClock.Tick += async (_, _) => await RefreshLists();
+        _listsClock.Start();
         _registration.SetResourceReference(TextBlock.ForegroundProperty, "Secondary");
         _registration.Text = Loc.Current[Registration.StringKey(RegistrationKind.Offline)];
         session.Phone.RegistrationChanged += (active, sipStatus, pjsipStatus) =>
@@ -110,6 +110,9 @@ public sealed partial class MainWindow : Window
         _place.Child = place;
         foreach (var tab in _bar.Children.OfType<Button>())
             tab.Opacity = Equals(tab.Tag, section) ? 1 : 0.55;
+        // A list shown is loaded afresh, once the account has started.
+        if (place is IRefreshable list && _session.Profile is not null)
+            _ = list.RefreshAsync();
     }
 
     /// <summary>The bar back to the call window: shown while a call is live and the call window is
@@ -224,7 +227,7 @@ public sealed partial class MainWindow : Window
         {
             DiagnosticLog.Write("start", failure);
         }
-        await RefreshThreads();
+        await RefreshLists();
     }
 
     private FrameworkElement Shell()
@@ -265,6 +268,9 @@ public sealed partial class MainWindow : Window
         AppSection.Keypad => Keypad(),
         AppSection.Messages => new SmsPane(_session),
         AppSection.Chat => new ChatPane(_session),
+        AppSection.Stations => new StationsPane(_session),
+        AppSection.Recents => new RecentsPane(_session),
+        AppSection.Contacts => new ContactsPane(_session, TextTo),
         _ => Blank(section),
     };
 
