@@ -35,6 +35,7 @@ public sealed partial class MainWindow : Window
     private readonly Border _return = new() { Padding = new Thickness(12, 8, 12, 8), Cursor = Cursors.Hand, Visibility = Visibility.Collapsed };
     private readonly TextBlock _returnText = new() { Foreground = System.Windows.Media.Brushes.White, FontWeight = FontWeights.SemiBold };
     private readonly TextBlock _registration = new() { FontSize = 12, Margin = new Thickness(32, 12, 32, 0) };
+    private RegistrationKind _registered = RegistrationKind.Offline;
 
     public MainWindow(Session session, string? pairingCode)
     {
@@ -55,9 +56,11 @@ public sealed partial class MainWindow : Window
         _listsClock.Tick += async (_, _) => await RefreshLists();
         _listsClock.Start();
         _registration.SetResourceReference(TextBlock.ForegroundProperty, "Secondary");
-        _registration.Text = Loc.Current[Registration.StringKey(RegistrationKind.Offline)];
         session.Phone.RegistrationChanged += (active, sipStatus, pjsipStatus) =>
-            _registration.Text = Loc.Current[Registration.StringKey(Registration.Map(active, sipStatus, pjsipStatus))];
+        {
+            _registered = Registration.Map(active, sipStatus, pjsipStatus);
+            _registration.Text = Loc.Current[Registration.StringKey(_registered)];
+        };
         // A tel: link opens on the keypad, its number in the field.
         if (session.PendingDial is not null)
             Section = AppSection.Keypad;
@@ -254,6 +257,7 @@ public sealed partial class MainWindow : Window
         DetachReturn();
         DockPanel.SetDock(_return, Dock.Top);
         shell.Children.Add(_return);
+        _registration.Text = Loc.Current[Registration.StringKey(_registered)];
         DockPanel.SetDock(_registration, Dock.Top);
         shell.Children.Add(_registration);
         DetachPlace();
@@ -271,11 +275,12 @@ public sealed partial class MainWindow : Window
         AppSection.Stations => new StationsPane(_session),
         AppSection.Recents => new RecentsPane(_session),
         AppSection.Contacts => new ContactsPane(_session, TextTo),
-        _ => Blank(section),
+        AppSection.Mic => MicTest(),
+        _ => SettingsPane(),
     };
 
-    /// <summary>A section's place; each section's own issue fills it.</summary>
-    private static FrameworkElement Blank(AppSection section)
+    /// <summary>A single-column section under its heading.</summary>
+    private static StackPanel Page(AppSection section)
     {
         var place = Column();
         place.VerticalAlignment = VerticalAlignment.Top;

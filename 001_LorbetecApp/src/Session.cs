@@ -139,6 +139,33 @@ public sealed class Session
             DiagnosticLog.Write($"sip start {result}");
     }
 
+    /// <summary>Signs out: the server forgets this device and the session, a failure there is
+    /// logged and does not hold the rest back; then the phone stops and the session's secrets and
+    /// cached lists leave this machine.</summary>
+    public async Task LogoutAsync()
+    {
+        try
+        {
+            await Api.UnregisterDeviceAsync();
+        }
+        catch (Exception error)
+        {
+            DiagnosticLog.Write("unregister", error);
+        }
+        try
+        {
+            await Api.LogoutAsync();
+        }
+        catch (Exception error)
+        {
+            DiagnosticLog.Write("logout", error);
+        }
+        Phone.Stop();
+        Secrets.ClearSession();
+        JsonCache.Clear();
+        Profile = null;
+    }
+
     private void Expire()
     {
         Phone.Stop();
