@@ -3,7 +3,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using System.Windows.Input;
 using System.Windows.Media;
 using Lorbetec.App.Services;
 using Lorbetec.Core;
@@ -96,8 +95,7 @@ public sealed partial class MainWindow
             var row = new DockPanel();
             foreach (var (glyph, act) in actions.Reverse())
             {
-                var button = new Button { Content = Ui.Glyph(glyph, 16, "Fg"), Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(10, 0, 10, 0), Cursor = Cursors.Hand };
-                button.Click += (_, _) => act();
+                var button = Flat(Ui.Glyph(glyph, 16, "Fg"), new Thickness(10, 0, 10, 0), act);
                 SetDock(button, Dock.Right);
                 row.Children.Add(button);
             }
@@ -107,9 +105,8 @@ public sealed partial class MainWindow
             face.Children.Add(lead);
             texts.VerticalAlignment = VerticalAlignment.Center;
             face.Children.Add(texts);
-            var main = new Button { Content = face, HorizontalContentAlignment = HorizontalAlignment.Stretch, Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0, 6, 0, 6), Cursor = Cursors.Hand };
-            main.SetResourceReference(ForegroundProperty, "Fg");
-            main.Click += (_, _) => click();
+            var main = Flat(face, new Thickness(0, 6, 0, 6), click);
+            main.HorizontalContentAlignment = HorizontalAlignment.Stretch;
             row.Children.Add(main);
             Rows.Children.Add(row);
             return row;
@@ -235,9 +232,9 @@ public sealed partial class MainWindow
                 var texts = Texts(row.Title, row.Subtitle);
                 if (row.Missed || row.Unheard)
                 {
-                    var title = (TextBlock)texts.Children[0];
-                    title.SetResourceReference(TextBlock.ForegroundProperty, row.Missed ? "Hangup" : "Accent");
-                    glyph.SetResourceReference(TextBlock.ForegroundProperty, row.Missed ? "Hangup" : "Accent");
+                    var mark = row.Missed ? "Hangup" : "Accent";
+                    ((TextBlock)texts.Children[0]).SetResourceReference(TextBlock.ForegroundProperty, mark);
+                    glyph.SetResourceReference(TextBlock.ForegroundProperty, mark);
                 }
                 if (!row.IsVoicemail)
                 {
@@ -249,8 +246,6 @@ public sealed partial class MainWindow
                 Add(glyph, texts, () => _ = PlayAsync(row), ("\uE74D", () => _ = DeleteAsync(row)));
             }
         }
-
-        private static string Caller(string? name, string number) => string.IsNullOrWhiteSpace(name) ? PhoneFormat.Display(number) : name;
 
         /// <summary>The number when a name stands above it, the time, and how long it lasted.</summary>
         private static string Subtitle(string? name, string number, DateTimeOffset? at, int seconds) =>

@@ -114,7 +114,7 @@ public sealed partial class MainWindow
             // A name that sanitizes to nothing clears the override, and calls go out under the default again.
             var name = CallerIdName.Sanitize(callerId.Text);
             _session.Secrets.CallerIdOverride = name;
-            _session.Phone.SetDisplayName(CallerIdName.FieldValue(name, _session.Profile?.TenantName, _session.Profile?.Name) ?? "");
+            _session.Phone.SetDisplayName(_session.CallerIdDisplayName());
             callerId.Text = name ?? "";
         }));
 

@@ -54,6 +54,9 @@ public sealed partial class MainWindow
             await pane.OpenNumberAsync(number);
     }
 
+    /// <summary>The name when there is one, else the number as it is shown.</summary>
+    private static string Caller(string? name, string number) => string.IsNullOrWhiteSpace(name) ? PhoneFormat.Display(number) : name;
+
     /// <summary>A server time in the app's language, or nothing when it can't be read.</summary>
     private static string When(DateTimeOffset? instant) =>
         instant is { } at ? TorontoTime.Display(at, Loc.Current.Language, DateTimeOffset.Now) : "";
@@ -108,8 +111,7 @@ public sealed partial class MainWindow
             send.Margin = new Thickness(6, 0, 0, 0);
             DockPanel.SetDock(send, Dock.Right);
             composer.Children.Add(send);
-            var attach = new Button { Content = Ui.Glyph("\uE723", 16, "Fg"), Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(8, 0, 8, 0), Cursor = Cursors.Hand };
-            attach.Click += (_, _) => Attach();
+            var attach = Flat(Ui.Glyph("\uE723", 16, "Fg"), new Thickness(8, 0, 8, 0), Attach);
             DockPanel.SetDock(attach, Dock.Left);
             composer.Children.Add(attach);
             composer.Children.Add(_box);
@@ -206,9 +208,8 @@ public sealed partial class MainWindow
                 text.Children.Add(new TextBlock { Text = row.Title, FontWeight = row.ShowUnread ? FontWeights.Bold : FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
                 text.Children.Add(Small($"{row.When}  {row.Preview}"));
                 face.Children.Add(text);
-                var button = new Button { Content = face, HorizontalContentAlignment = HorizontalAlignment.Stretch, Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(12, 6, 12, 6), Cursor = Cursors.Hand };
-                button.SetResourceReference(ForegroundProperty, "Fg");
-                button.Click += (_, _) => click(row);
+                var button = Flat(face, new Thickness(12, 6, 12, 6), () => click(row));
+                button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
                 _threads.Children.Add(button);
             }
         }
@@ -395,7 +396,7 @@ public sealed partial class MainWindow
         protected override ThreadRow Row(Conversation conversation) => new()
         {
             Id = conversation.Contact,
-            Title = string.IsNullOrWhiteSpace(conversation.ContactName) ? PhoneFormat.Display(conversation.Contact) : conversation.ContactName,
+            Title = Caller(conversation.ContactName, conversation.Contact),
             Preview = conversation.LastMessage ?? "",
             When = When(Instant(conversation.LastMessageDate)),
             Unread = conversation.UnreadCount,

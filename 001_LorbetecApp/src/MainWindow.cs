@@ -242,9 +242,8 @@ public sealed partial class MainWindow : Window
             var face = new StackPanel();
             face.Children.Add(Ui.Glyph(glyph, 20, "Fg"));
             face.Children.Add(new TextBlock { Text = Loc.Current[SectionKey(section)], FontSize = 10, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 3, 0, 0) });
-            var tab = new Button { Content = face, Tag = section, Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(4, 8, 4, 8), Cursor = Cursors.Hand };
-            tab.SetResourceReference(ForegroundProperty, "Fg");
-            tab.Click += (_, _) => ShowSection(section);
+            var tab = Flat(face, new Thickness(4, 8, 4, 8), () => ShowSection(section));
+            tab.Tag = section;
             _bar.Children.Add(tab);
         }
 
@@ -376,6 +375,15 @@ public sealed partial class MainWindow : Window
     }
 
     private static Button Primary(string text, Action click) => Primary(text, () => { click(); return Task.CompletedTask; });
+
+    /// <summary>A borderless button on the page's background, in the text colour.</summary>
+    private static Button Flat(object content, Thickness padding, Action click)
+    {
+        var button = new Button { Content = content, Padding = padding, Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0), Cursor = Cursors.Hand };
+        button.SetResourceReference(ForegroundProperty, "Fg");
+        button.Click += (_, _) => click();
+        return button;
+    }
 
     private static Button Link(string text, Action click)
     {

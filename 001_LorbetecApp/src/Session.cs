@@ -126,7 +126,7 @@ public sealed class Session
         }
 
         var result = Phone.Start(
-            CallerIdName.FieldValue(Secrets.CallerIdOverride, Profile.TenantName, Profile.Name) ?? "",
+            CallerIdDisplayName(),
             Profile.SipUsername,
             Secrets.SipPassword ?? "",
             Profile.SipServer,
@@ -138,6 +138,9 @@ public sealed class Session
         if (result != 0)
             DiagnosticLog.Write($"sip start {result}");
     }
+
+    /// <summary>The caller-ID name calls go out with: the saved override, else the account's default.</summary>
+    public string CallerIdDisplayName() => CallerIdName.FieldValue(Secrets.CallerIdOverride, Profile?.TenantName, Profile?.Name) ?? "";
 
     /// <summary>Signs out: the server forgets this device and the session, a failure there is
     /// logged and does not hold the rest back; then the phone stops and the session's secrets and
