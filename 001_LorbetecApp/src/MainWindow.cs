@@ -248,18 +248,20 @@ public sealed partial class MainWindow : Window
         }
 
         var shell = new DockPanel();
+        Detach(_bar);
         var side = new Border { Child = _bar, Width = 76 };
         side.SetResourceReference(Border.BackgroundProperty, "Field");
         ShowTabs();
         DockPanel.SetDock(side, Dock.Left);
         shell.Children.Add(side);
-        DetachReturn();
+        Detach(_return);
         DockPanel.SetDock(_return, Dock.Top);
         shell.Children.Add(_return);
         _registration.Text = Loc.Current[Registration.StringKey(_registered)];
+        Detach(_registration);
         DockPanel.SetDock(_registration, Dock.Top);
         shell.Children.Add(_registration);
-        DetachPlace();
+        Detach(_place);
         shell.Children.Add(_place);
         ShowSection(Section);
         RefreshReturn();
@@ -322,8 +324,10 @@ public sealed partial class MainWindow : Window
         {
             if (Hook())
                 _session.Phone.HookSwitch();
-            else if (field.Text.Trim().Length > 0)
-                _session.Dial(field.Text);
+            // Once placed, the field empties, so the button becomes the hang-up and a second press
+            // does not dial again; the last-number link brings the number back.
+            else if (field.Text.Trim().Length > 0 && _session.Dial(field.Text) >= 0)
+                field.Clear();
         });
         panel.Children.Add(call);
 
@@ -343,9 +347,15 @@ public sealed partial class MainWindow : Window
 
     private static string SectionKey(AppSection section) => "section." + section.ToString().ToLowerInvariant();
 
-    // The bar and the place outlive one Shell; they leave the old one before joining the new.
-    private void DetachReturn() => (_return.Parent as Panel)?.Children.Remove(_return);
-    private void DetachPlace() => (_place.Parent as Panel)?.Children.Remove(_place);
+    // The section bar, the registration line, the return bar and the place outlive one Shell; WPF
+    // refuses an element that still has a parent, so each leaves the old Shell before joining the new.
+    private static void Detach(FrameworkElement part)
+    {
+        if (part.Parent is Panel panel)
+            panel.Children.Remove(part);
+        else if (part.Parent is Decorator decorator)
+            decorator.Child = null;
+    }
 
     private static StackPanel Column() => new() { Margin = new Thickness(32), MaxWidth = 460, VerticalAlignment = VerticalAlignment.Center };
 

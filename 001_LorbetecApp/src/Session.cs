@@ -102,6 +102,9 @@ public sealed class Session
     public async Task SignInAsync(TokenPair pair)
     {
         await Secrets.SaveAsync(StoredTokens.From(pair, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
+        // Signed in from Welcome, Login or a pairing link: the next start restores the session.
+        Settings.FirstRunDone = true;
+        Settings.Save();
         await StartAsync();
     }
 
