@@ -201,8 +201,10 @@ public sealed partial class MainWindow
             session.Phone.StopVoicemail += _player.Stop;
         }
 
+        // An account whose /me turns voicemail off is not asked for it; one with no voicemail block still is.
         protected override async Task<RecentsData> FetchAsync() =>
-            new(await Session.Api.CallsAsync(ProductInfo.PageSize, 0), await Session.Api.VoicemailsAsync(ProductInfo.PageSize, 0));
+            new(await Session.Api.CallsAsync(ProductInfo.PageSize, 0),
+                Session.Profile is { VoicemailPresent: true, VoicemailEnabled: false } ? [] : await Session.Api.VoicemailsAsync(ProductInfo.PageSize, 0));
 
         protected override void Show(RecentsData data)
         {

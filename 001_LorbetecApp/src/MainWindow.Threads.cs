@@ -138,6 +138,9 @@ public sealed partial class MainWindow
         protected ThreadRow? Open { get; private set; }
         protected List<ThreadRow> Rows { get; private set; } = [];
 
+        /// <summary>True while the list shows a search's results, which a refresh leaves in place.</summary>
+        protected virtual bool Searching => false;
+
         /// <summary>How many files one message may carry.</summary>
         protected abstract int MaxFiles { get; }
         protected abstract Task<List<TThread>> FetchAsync();
@@ -163,7 +166,8 @@ public sealed partial class MainWindow
                 threads = JsonCache.Load<List<TThread>>(CacheName) ?? [];
             }
             Rows = threads.Select(Row).ToList();
-            ShowThreads(Rows, row => _ = OpenAsync(row));
+            if (!Searching)
+                ShowThreads(Rows, row => _ = OpenAsync(row));
 
             var before = _unread;
             _unread = Rows.ToDictionary(row => row.Id, row => row.Unread);
@@ -291,7 +295,12 @@ public sealed partial class MainWindow
             };
             bubble.SetResourceReference(Border.BackgroundProperty, row.Outgoing ? "Accent" : "Field");
             if (row.Outgoing)
+            {
                 content.Resources[typeof(TextBlock)] = new Style(typeof(TextBlock)) { Setters = { new Setter(TextBlock.ForegroundProperty, System.Windows.Media.Brushes.White) } };
+                // Links are drawn in the accent colour, which the bubble's own background would hide.
+                foreach (var link in content.Children.OfType<Button>())
+                    link.Foreground = System.Windows.Media.Brushes.White;
+            }
             return bubble;
         }
 
@@ -483,12 +492,15 @@ public sealed partial class MainWindow
     /// direct one.</summary>
     private sealed class ChatPane : ThreadsPane<ChatThread>
     {
+        private readonly SearchField _search = new() { Placeholder = Loc.Current["chat.newDirect"] };
+
         public ChatPane(Session session) : base(session, AppSection.Chat, "threads")
         {
-            var search = new SearchField { Placeholder = Loc.Current["chat.newDirect"] };
-            search.TextChanged += async (_, _) => await SearchAsync(search);
-            Header.Children.Add(search);
+            _search.TextChanged += async (_, _) => await SearchAsync();
+            Header.Children.Add(_search);
         }
+
+        protected override bool Searching => MediaRules.NormalizePeerQuery(_search.Text).Length > 0;
 
         protected override int MaxFiles => MediaRules.ChatFileCount;
 
@@ -506,9 +518,9 @@ public sealed partial class MainWindow
 
         /// <summary>While the search holds a name or extension, the list shows the peers it finds;
         /// a click opens the direct thread with one.</summary>
-        private async Task SearchAsync(SearchField search)
+        private async Task SearchAsync()
         {
-            var query = MediaRules.NormalizePeerQuery(search.Text);
+            var query = MediaRules.NormalizePeerQuery(_search.Text);
             if (query.Length == 0)
             {
                 ShowThreads(Rows, row => _ = OpenAsync(row));
@@ -525,14 +537,14 @@ public sealed partial class MainWindow
                 return;
             }
             // A reply to an older query is dropped once the search has moved on.
-            if (query != MediaRules.NormalizePeerQuery(search.Text))
+            if (query != MediaRules.NormalizePeerQuery(_search.Text))
                 return;
             ShowThreads(peers.Select(peer => new ThreadRow { Id = peer.Id, Title = peer.Name, Preview = peer.Extension ?? "" }), async row =>
             {
                 try
                 {
                     var thread = await Session.Api.OpenDirectAsync(row.Id);
-                    search.Clear();
+                    _search.Clear();
                     await RefreshAsync();
                     await OpenAsync(Row(thread));
                 }

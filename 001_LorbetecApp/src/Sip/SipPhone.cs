@@ -402,9 +402,15 @@ public sealed class SipPhone
         _dispatcher.BeginInvoke(() => RegistrationChanged?.Invoke(active != 0, sipStatus, pjsipStatus));
     }
 
+    /// <summary>
+    /// As in <see cref="OnCall"/>, the target and state are read here, before the callback returns
+    /// and the native pointers stop being the library's to give.
+    /// </summary>
     private void OnPresence(IntPtr target, int active, IntPtr state)
     {
-        _dispatcher.BeginInvoke(() => PresenceChanged?.Invoke(Text(target), active != 0, Text(state)));
+        var copyTarget = Text(target);
+        var copyState = Text(state);
+        _dispatcher.BeginInvoke(() => PresenceChanged?.Invoke(copyTarget, active != 0, copyState));
     }
 
     /// <summary>
