@@ -147,11 +147,13 @@ internal static class MediaFetcher {
     }
 
     /// <summary>Downloads a file part into a temporary folder and opens it with its shell
-    /// association.</summary>
+    /// association. A type outside the chat allowlist, such as a program or script the sender
+    /// named, is not run: its folder is opened instead.</summary>
     public static async Task OpenAsync(MediaView view) {
         string? path = await SaveAsync(view).ConfigureAwait(false);
         if (path == null) return;
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
+        string open = MediaRules.IsAllowedChatFile(Path.GetFileName(path)) ? path : Path.GetDirectoryName(path)!;
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(open) { UseShellExecute = true });
     }
 
     /// <summary>Downloads a file part into a temporary folder; null when it could not be fetched.</summary>

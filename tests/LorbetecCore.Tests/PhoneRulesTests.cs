@@ -47,6 +47,7 @@ public class PhoneRulesTests
         Assert.Equal("ACME", CallerIdName.FieldValue("???", "Acme", "Jean"));
         Assert.Equal("MY NAME", CallerIdName.FieldValue("my name", "Acme", "Jean"));
         Assert.Equal("日本語", CallerIdName.FieldValue(null, " 日本語 ", "Jean"));
+        Assert.Equal("日本語", CallerIdName.FieldValue(null, "日本\"語\r\n", "Jean"));
     }
 
     [Fact]
@@ -76,6 +77,7 @@ public class PhoneRulesTests
         Assert.Equal(TimeSpan.FromHours(-4), TorontoTime.Parse("2026-07-15T09:30:00").Offset);
         Assert.Equal(TimeSpan.Zero, TorontoTime.Parse("2026-07-15T09:30:00Z").Offset);
         Assert.Equal(TimeSpan.FromHours(2), TorontoTime.Parse("2026-07-15T09:30:00+02:00").Offset);
+        Assert.Equal(TimeSpan.FromHours(2), TorontoTime.Parse("2026-07-15 09:30:00+02:00").Offset);
 
         var now = new DateTimeOffset(2026, 7, 15, 12, 0, 0, TimeZoneInfo.Local.GetUtcOffset(new DateTime(2026, 7, 15, 12, 0, 0)));
         Assert.StartsWith("Yesterday ", TorontoTime.Display(now.AddDays(-1), "en", now));

@@ -62,8 +62,8 @@ public static class CallerIdName
         var defaultName = DefaultName(tenantName, accountName);
         var savedSanitized = Sanitize(savedOverride);
         if (savedSanitized is not null) return savedSanitized;
-        // If the default sanitizes to nothing, the raw default is sent, trimmed to fifteen
-        // characters but not filtered.
+        // If the default sanitizes to nothing, the default is sent as written, less what could
+        // break the header, and trimmed to fifteen characters.
         return Sanitize(defaultName) ?? TrimVisible(defaultName);
     }
 
@@ -73,9 +73,11 @@ public static class CallerIdName
         return accountName?.Trim() ?? "";
     }
 
+    // Quotes, backslashes and control characters go here too, so a non-Latin default can
+    // neither end the quoted display name early nor split the header block.
     private static string TrimVisible(string value)
     {
-        var trimmed = value.Trim();
+        var trimmed = new string(value.Where(ch => ch is not ('"' or '\\') && !char.IsControl(ch)).ToArray()).Trim();
         return trimmed.Length <= MaxLength ? trimmed : trimmed[..MaxLength];
     }
 

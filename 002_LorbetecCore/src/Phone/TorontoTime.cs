@@ -55,11 +55,12 @@ public static class TorontoTime
     private static bool HasZone(string text)
     {
         if (text.EndsWith('Z') || text.EndsWith('z')) return true;
-        var tIndex = text.IndexOf('T');
+        // The time follows a T or, as servers also write it, a space.
+        var tIndex = text.IndexOfAny(['T', ' ']);
         if (tIndex < 0) return false;
         var timePart = text[(tIndex + 1)..];
-        // A dash after the T, beyond its first character, is read as a negative offset such as
-        // "-05:00".
+        // A dash after the T or space, beyond its first character, is read as a negative offset
+        // such as "-05:00".
         return timePart.Contains('+') || timePart.LastIndexOf('-') > 0;
     }
 }
