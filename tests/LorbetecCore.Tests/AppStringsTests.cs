@@ -11,7 +11,7 @@ public class AppStringsTests
     {
         string folder = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(folder, "Lorbetec.sln"))) folder = Path.GetDirectoryName(folder)!;
-        return Path.Combine(folder, "001_LorbetecApp", path);
+        return Path.Combine(folder, "LorbetecApp", path);
     }
 
     [Fact]
