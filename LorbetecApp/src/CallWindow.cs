@@ -2,6 +2,7 @@ namespace Lorbetec.App;
 
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
@@ -72,22 +73,22 @@ public sealed class CallWindow : Window
 
         var stack = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(20, 16, 20, 16) };
 
-        _name = new TextBlock { FontSize = 26, FontWeight = FontWeights.Bold, Foreground = System.Windows.Media.Brushes.White, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap };
+        _name = new TextBlock { FontSize = 26, FontWeight = FontWeights.Bold, Foreground = Brushes.White, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap };
         stack.Children.Add(_name);
-        _number = new TextBlock { FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = System.Windows.Media.Brushes.White, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 8, 0, 0) };
+        _number = new TextBlock { FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 8, 0, 0) };
         stack.Children.Add(_number);
-        _phase = new TextBlock { FontSize = 15, Foreground = System.Windows.Media.Brushes.White, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 10, 0, 0) };
+        _phase = new TextBlock { FontSize = 15, Foreground = Brushes.White, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 10, 0, 0) };
         stack.Children.Add(_phase);
-        _secure = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, 0), Visibility = Visibility.Collapsed };
-        _secure.Children.Add(new TextBlock { Text = "\uE72E", FontFamily = IconFont, FontSize = 11, Foreground = System.Windows.Media.Brushes.White, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 5, 0) });
-        _secure.Children.Add(new TextBlock { Foreground = System.Windows.Media.Brushes.White, FontSize = 12, VerticalAlignment = VerticalAlignment.Center });
+        _secure = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, 0), Visibility = Visibility.Collapsed };
+        _secure.Children.Add(new TextBlock { Text = "\uE72E", FontFamily = IconFont, FontSize = 11, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 5, 0) });
+        _secure.Children.Add(new TextBlock { Foreground = Brushes.White, FontSize = 12, VerticalAlignment = VerticalAlignment.Center });
         stack.Children.Add(_secure);
 
         // An incoming call asks before anything else.
         _incoming = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 40, 0, 0),
         };
         var decline = Tile.Make(Loc.Current["call.decline"], Handset(135), 58, Red,
@@ -109,7 +110,7 @@ public sealed class CallWindow : Window
         _transferTile = Tile.Make(Loc.Current["call.transfer"], Glyph("\uE72A"), 44, Gray,
             (_, _) => ShowTransfer());
         _add = Tile.Make(Loc.Current["call.addCall"], Glyph("\uE710"), 44, Gray, Add_Click);
-        var top = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+        var top = new Grid { HorizontalAlignment = HorizontalAlignment.Center };
         // Both control rows use three fixed 86-pixel columns, so their tiles line up vertically.
         for (var i = 0; i < 3; i++)
             top.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(86) });
@@ -121,7 +122,7 @@ public sealed class CallWindow : Window
 
         var bottom = new Grid
         {
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 14, 0, 0),
         };
         for (var i = 0; i < 3; i++)
@@ -135,8 +136,8 @@ public sealed class CallWindow : Window
 
         _pair = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Center,
             Visibility = Visibility.Collapsed,
             Margin = new Thickness(0, 16, 0, 0),
         };
@@ -153,12 +154,12 @@ public sealed class CallWindow : Window
             Content = Loc.Current["call.completeTransfer"],
             FontSize = 14,
             FontWeight = FontWeights.SemiBold,
-            Foreground = System.Windows.Media.Brushes.White,
+            Foreground = Brushes.White,
             Background = new SolidColorBrush(Green),
             Padding = new Thickness(20, 9, 20, 9),
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 18, 0, 0),
-            Cursor = System.Windows.Input.Cursors.Hand,
+            Cursor = Cursors.Hand,
             Template = RoundedTemplate(18),
             Visibility = Visibility.Collapsed,
         };
@@ -167,7 +168,7 @@ public sealed class CallWindow : Window
 
         // The in-call keypad: tones reaching the call itself.
         _padPanel = new StackPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(0, 36, 0, 0) };
-        _pad = new WrapPanel { Width = 228, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+        _pad = new WrapPanel { Width = 228, HorizontalAlignment = HorizontalAlignment.Center };
         BuildPad();
         _padPanel.Children.Add(_pad);
         var back = new Button
@@ -175,12 +176,12 @@ public sealed class CallWindow : Window
             Content = Loc.Current["call.hideKeypad"],
             FontSize = 14,
             FontWeight = FontWeights.SemiBold,
-            Foreground = System.Windows.Media.Brushes.White,
+            Foreground = Brushes.White,
             Background = new SolidColorBrush(Gray),
             Padding = new Thickness(18, 6, 18, 6),
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 14, 0, 0),
-            Cursor = System.Windows.Input.Cursors.Hand,
+            Cursor = Cursors.Hand,
             Template = RoundedTemplate(8),
         };
         back.Click += (_, _) => { _keypad = false; Paint(); };
@@ -188,7 +189,7 @@ public sealed class CallWindow : Window
         stack.Children.Add(_padPanel);
 
         var hangup = Tile.Make(Loc.Current["call.hangup"], Handset(135), 58, Red, Hangup_Click);
-        _end = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 18, 0, 0) };
+        _end = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 18, 0, 0) };
         _end.Children.Add(hangup.Root);
         stack.Children.Add(_end);
 
@@ -289,11 +290,11 @@ public sealed class CallWindow : Window
                 Height = 38,
                 Margin = new Thickness(5),
                 Background = new SolidColorBrush(Gray),
-                Foreground = System.Windows.Media.Brushes.White,
+                Foreground = Brushes.White,
                 FontSize = 18,
                 FontWeight = FontWeights.Medium,
                 Content = key,
-                Cursor = System.Windows.Input.Cursors.Hand,
+                Cursor = Cursors.Hand,
                 Template = RoundedTemplate(7),
             };
             // Tones go to the shown call, or to the first live one if that call has ended.
@@ -399,7 +400,7 @@ public sealed class CallWindow : Window
         if (call.Phase == SipPhone.Ended)
             return call.EndKind switch
             {
-                PhoneCall.Deceived => Loc.Current["call.endReasons.insecure"],
+                PhoneCall.Insecure => Loc.Current["call.endReasons.insecure"],
                 PhoneCall.Timeout => Loc.Current["call.endReasons.timeout"],
                 PhoneCall.Failed => Loc.Current["call.endReasons.failed"],
                 _ => Loc.Current["call.ended"],
@@ -503,19 +504,19 @@ public sealed class CallWindow : Window
     {
         var picker = new Button
         {
-            Background = System.Windows.Media.Brushes.Transparent,
-            Foreground = System.Windows.Media.Brushes.White,
-            Cursor = System.Windows.Input.Cursors.Hand,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            Background = Brushes.Transparent,
+            Foreground = Brushes.White,
+            Cursor = Cursors.Hand,
+            HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, 14, 0, 0),
             Template = RoundedTemplate(6),
             Padding = new Thickness(6, 3, 6, 3),
         };
-        var face = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-        face.Children.Add(new TextBlock { Text = "\uE767", FontFamily = IconFont, FontSize = 11, Foreground = System.Windows.Media.Brushes.White, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) });
-        face.Children.Add(new TextBlock { Text = Loc.Current["call.audio"], FontSize = 11, Foreground = System.Windows.Media.Brushes.White, VerticalAlignment = VerticalAlignment.Center });
-        face.Children.Add(new TextBlock { Text = "\uE70D", FontFamily = IconFont, FontSize = 8, Foreground = System.Windows.Media.Brushes.White, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(3, 1, 0, 0) });
+        var face = new StackPanel { Orientation = Orientation.Horizontal };
+        face.Children.Add(new TextBlock { Text = "\uE767", FontFamily = IconFont, FontSize = 11, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) });
+        face.Children.Add(new TextBlock { Text = Loc.Current["call.audio"], FontSize = 11, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center });
+        face.Children.Add(new TextBlock { Text = "\uE70D", FontFamily = IconFont, FontSize = 8, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(3, 1, 0, 0) });
         picker.Content = face;
         picker.Click += Audio_Click;
         Grid.SetColumn(picker, 2);
@@ -556,14 +557,14 @@ public sealed class CallWindow : Window
             Text = Loc.Current["call.transferTitle"],
             FontSize = 18,
             FontWeight = FontWeights.Bold,
-            Foreground = System.Windows.Media.Brushes.White,
+            Foreground = Brushes.White,
             Margin = new Thickness(0, 0, 0, 14),
         });
         var box = new TextBox
         {
-            Background = System.Windows.Media.Brushes.Transparent,
-            Foreground = System.Windows.Media.Brushes.White,
-            CaretBrush = System.Windows.Media.Brushes.White,
+            Background = Brushes.Transparent,
+            Foreground = Brushes.White,
+            CaretBrush = Brushes.White,
             BorderThickness = new Thickness(0),
             FontSize = 14,
             MaxLength = 64,
@@ -638,12 +639,12 @@ public sealed class CallWindow : Window
         };
         box.KeyDown += (_, e) =>
         {
-            if (e.Key == System.Windows.Input.Key.Enter)
+            if (e.Key == Key.Enter)
             {
                 Commit();
                 e.Handled = true;
             }
-            else if (e.Key == System.Windows.Input.Key.Escape)
+            else if (e.Key == Key.Escape)
             {
                 _transfer.Visibility = Visibility.Collapsed;
                 e.Handled = true;
@@ -685,7 +686,7 @@ public sealed class CallWindow : Window
 
         var cancel = SheetButton(Loc.Current["common.cancel"], Color.FromRgb(88, 91, 99));
         cancel.Margin = new Thickness(0, 14, 0, 0);
-        cancel.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        cancel.HorizontalAlignment = HorizontalAlignment.Left;
         cancel.Click += (_, _) => _transfer.Visibility = Visibility.Collapsed;
         panel.Children.Add(cancel);
 
@@ -721,11 +722,11 @@ public sealed class CallWindow : Window
         {
             Content = text,
             FontSize = 13,
-            Foreground = System.Windows.Media.Brushes.White,
+            Foreground = Brushes.White,
             Background = new SolidColorBrush(color),
             Padding = new Thickness(14, 6, 14, 6),
             Margin = new Thickness(0, 0, 8, 0),
-            Cursor = System.Windows.Input.Cursors.Hand,
+            Cursor = Cursors.Hand,
             Template = RoundedTemplate(6),
         };
     }
@@ -743,7 +744,7 @@ public sealed class CallWindow : Window
             Text = glyph,
             FontFamily = IconFont,
             FontSize = size,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
         return new IconArt(text, brush => text.Foreground = brush);
@@ -758,10 +759,10 @@ public sealed class CallWindow : Window
             Text = "\uE717",
             FontFamily = IconFont,
             FontSize = 24,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
-            RenderTransformOrigin = new System.Windows.Point(0.5, 0.5),
-            RenderTransform = new System.Windows.Media.RotateTransform(rotate),
+            RenderTransformOrigin = new Point(0.5, 0.5),
+            RenderTransform = new RotateTransform(rotate),
         };
         return new IconArt(text, brush => text.Foreground = brush);
     }
@@ -775,7 +776,7 @@ public sealed class CallWindow : Window
             Columns = 3,
             Width = 18,
             Height = 18,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
         var dots = new List<Ellipse>();
@@ -785,7 +786,7 @@ public sealed class CallWindow : Window
             {
                 Width = 4,
                 Height = 4,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
             };
             dots.Add(dot);
@@ -800,11 +801,11 @@ public sealed class CallWindow : Window
         {
             Content = text,
             FontSize = 13,
-            Foreground = System.Windows.Media.Brushes.White,
+            Foreground = Brushes.White,
             Background = new SolidColorBrush(Gray),
             Padding = new Thickness(14, 6, 14, 6),
             Margin = new Thickness(4, 0, 4, 0),
-            Cursor = System.Windows.Input.Cursors.Hand,
+            Cursor = Cursors.Hand,
             Template = RoundedTemplate(14),
         };
         pill.Click += click;
@@ -873,7 +874,7 @@ public sealed class CallWindow : Window
         public static Tile Make(string label, IconArt icon, double size, Color color,
             RoutedEventHandler click)
         {
-            icon.Tint(System.Windows.Media.Brushes.White);
+            icon.Tint(Brushes.White);
             // The tile button does not take focus, so clicking it leaves keyboard focus where it
             // was.
             var circle = new Button
@@ -882,7 +883,7 @@ public sealed class CallWindow : Window
                 Height = size,
                 Background = new SolidColorBrush(color),
                 BorderThickness = new Thickness(0),
-                Cursor = System.Windows.Input.Cursors.Hand,
+                Cursor = Cursors.Hand,
                 Content = icon.Element,
                 Template = RoundTemplate(),
                 Focusable = false,
@@ -890,7 +891,7 @@ public sealed class CallWindow : Window
             circle.Click += click;
             var stack = new StackPanel
             {
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Top,
             };
             stack.Children.Add(circle);
@@ -898,8 +899,8 @@ public sealed class CallWindow : Window
             {
                 Text = label,
                 FontSize = 11,
-                Foreground = System.Windows.Media.Brushes.White,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                Foreground = Brushes.White,
+                HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 6, 0, 0),
             });
             return new Tile(circle, icon, color, stack);
@@ -914,8 +915,8 @@ public sealed class CallWindow : Window
             if (active == _active)
                 return;
             _active = active;
-            _circle.Background = new SolidColorBrush(active ? System.Windows.Media.Colors.White : _color);
-            _icon.Tint(active ? new SolidColorBrush(Dark) : System.Windows.Media.Brushes.White);
+            _circle.Background = new SolidColorBrush(active ? Colors.White : _color);
+            _icon.Tint(active ? new SolidColorBrush(Dark) : Brushes.White);
         }
 
         public void SetEnabled(bool enabled)

@@ -5,7 +5,7 @@ public sealed class PhoneCall
 {
     // The end kinds the library reports with an Ended phase, besides 0 for a plain hang-up: the
     // call's security could not be trusted, nobody answered in time, or it failed outright.
-    public const int Deceived = 1;
+    public const int Insecure = 1;
     public const int Timeout = 2;
     public const int Failed = 3;
 

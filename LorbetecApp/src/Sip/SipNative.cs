@@ -1,6 +1,7 @@
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
+using Lorbetec.Core;
 
 namespace Lorbetec.App.Sip;
 
@@ -17,7 +18,7 @@ internal static class SipNative
             // the file appears or disappears afterwards.
             if (_available is null)
             {
-                var path = System.IO.Path.Combine(AppContext.BaseDirectory, "lorbetec_sip.dll");
+                var path = Path.Combine(AppContext.BaseDirectory, "lorbetec_sip.dll");
                 // The library is loaded by full path from the app folder. A failure logs whether
                 // the file exists, which separates a missing file from one that is present but
                 // fails to load.
@@ -88,8 +89,8 @@ internal static class SipNative
         // Every string is copied to its own unmanaged buffer before the call, and the finally
         // block frees all seven once it returns.
         var d = Utf8(display); var u = Utf8(username); var p = Utf8(password); var s = Utf8(server);
-        // The user agent string is fixed here and is sent with every account setup.
-        var i = Utf8(instance); var c = Utf8(caFile); var a = Utf8("LorbetecVoip/1.0.12 (Windows)");
+        // The product's user agent is sent with every account setup.
+        var i = Utf8(instance); var c = Utf8(caFile); var a = Utf8(ProductInfo.UserAgent);
         try { return sip_account_set(d, u, p, s, port, i, expires, c, a); }
         finally { Marshal.FreeHGlobal(d); Marshal.FreeHGlobal(u); Marshal.FreeHGlobal(p); Marshal.FreeHGlobal(s); Marshal.FreeHGlobal(i); Marshal.FreeHGlobal(c); Marshal.FreeHGlobal(a); }
     }

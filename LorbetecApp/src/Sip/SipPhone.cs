@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Threading;
 
 using Lorbetec.App.Services;
+using Lorbetec.Core;
 using Lorbetec.Core.Logging;
 using Lorbetec.Core.Phone;
 
@@ -48,7 +49,7 @@ public sealed class SipPhone
         // pjsip reports from its own thread through these callbacks
         SipNative.Bind(OnLog, OnReg, OnCall, OnPresence);
 
-        System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged +=
+        NetworkChange.NetworkAddressChanged +=
             (_, _) => _dispatcher.BeginInvoke(OnNetwork);
     }
 
@@ -76,7 +77,7 @@ public sealed class SipPhone
         if (!SipNative.Available)
             return -1;
 
-        var result = SipNative.AccountSet(display, username, password, server, port, instance, 3600, caFile);
+        var result = SipNative.AccountSet(display, username, password, server, port, instance, ProductInfo.RegisterExpiresSeconds, caFile);
         if (result != 0)
             return result;
 
@@ -437,7 +438,7 @@ public sealed class SipPhone
 
         // This has to be worked out before Phase is overwritten below; afterwards the old phase is
         // gone and the comparison would always be false.
-        var wasRinging = call.Phase != phase && (phase == Ringing || phase == Active);
+        var reachedRingingOrActive = call.Phase != phase && (phase == Ringing || phase == Active);
         call.Phase = phase;
         call.SipCode = sipCode;
         call.Secure = secure;
@@ -474,7 +475,7 @@ public sealed class SipPhone
         }
 
         Changed?.Invoke();
-        if (added || wasRinging)
+        if (added || reachedRingingOrActive)
             Changed?.Invoke();
     }
 

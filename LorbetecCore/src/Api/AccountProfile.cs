@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -90,7 +91,7 @@ public static class OrderIds
         {
             // NumberStyles.None rejects signs, spaces and separators: "42" becomes 42, but "-1", "
             // 42" and "1,000" stay strings, as do digit strings beyond long's range.
-            if (long.TryParse(id, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out long number))
+            if (long.TryParse(id, NumberStyles.None, CultureInfo.InvariantCulture, out long number))
             {
                 values.Add(number);
             }

@@ -11,11 +11,11 @@ public sealed class ApiClientOptions
     public required Action OnSessionExpired { get; init; }
     // Optional: observes a token store that fails to write.
     public Action<Exception>? OnStoreError { get; init; }
-    public int TimeoutMs { get; init; } = 20_000;
+    public int TimeoutMs { get; init; } = ProductInfo.RequestTimeoutMs;
     // Refresh when the access token is this close to expiry.
-    public int RefreshSkewMs { get; init; } = 60_000;
+    public int RefreshSkewMs { get; init; } = ProductInfo.TokenRefreshSkewMs;
     public HttpMessageHandler? Handler { get; init; }
-    public string UserAgent { get; init; } = "LorbetecVoip/1.0.12 (Windows)";
+    public string UserAgent { get; init; } = ProductInfo.UserAgent;
     // Injectable so tests run on a fake clock.
     public Func<long>? NowMs { get; init; }
 }

@@ -2,11 +2,11 @@ using System.Text.Json.Serialization;
 
 namespace Lorbetec.Core.Api;
 
+/// <summary>
+/// Kinds of API failure a caller can branch on.
+/// </summary>
 public enum ApiErrorKind
 {
-    /// <summary>
-    /// Kinds of API failure a caller can branch on.
-    /// </summary>
     Http,
     Network,
     Timeout,

@@ -246,7 +246,7 @@ public sealed class LorbetecApi
             string? result = matchElement.GetString();
             if (result is "whole" or "first_word" or "anywhere")
             {
-                return result!;
+                return result;
             }
         }
 
@@ -823,11 +823,11 @@ public sealed class LorbetecApi
         [property: JsonPropertyName("app_version")] string AppVersion)
     {
         /// <summary>
-        /// The platform and app version are fixed here. Every login reports "ios" and "1.0.12" no
-        /// matter where the client actually runs.
+        /// The platform and app version are fixed here. Every login reports ProductInfo.Platform and
+        /// ProductInfo.Version no matter where the client actually runs.
         /// </summary>
         public DeviceLogin(string account, string password, string deviceUuid, string deviceName)
-            : this(account, password, deviceUuid, "ios", deviceName, "1.0.12")
+            : this(account, password, deviceUuid, ProductInfo.Platform, deviceName, ProductInfo.Version)
         {
         }
     }
@@ -840,7 +840,7 @@ public sealed class LorbetecApi
         [property: JsonPropertyName("app_version")] string AppVersion)
     {
         public DevicePair(string code, string deviceUuid, string deviceName)
-            : this(code, deviceUuid, "ios", deviceName, "1.0.12")
+            : this(code, deviceUuid, ProductInfo.Platform, deviceName, ProductInfo.Version)
         {
         }
     }
@@ -855,7 +855,7 @@ public sealed class LorbetecApi
         /// delivery.
         /// </summary>
         public DeviceRegistration(string deviceName)
-            : this(null, "1.0.12", deviceName)
+            : this(null, ProductInfo.Version, deviceName)
         {
         }
     }

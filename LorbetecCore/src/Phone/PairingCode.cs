@@ -8,7 +8,7 @@ public static class PairingCode
     {
         if (string.IsNullOrWhiteSpace(raw)) return null;
 
-        var characters = new System.Collections.Generic.List<char>(10);
+        var characters = new List<char>(10);
         foreach (var character in raw)
         {
             if (!char.IsLetterOrDigit(character)) continue;

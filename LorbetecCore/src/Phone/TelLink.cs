@@ -28,6 +28,6 @@ public static class TelLink
 
         if (cleaned.Length == 0 || (cleaned.Length == 1 && cleaned[0] == '+')) return null;
         // A lone "+" is no number; anything longer than 64 characters is cut to 64.
-        return cleaned.Length > 64 ? cleaned.ToString(0, 64) : cleaned.ToString();
+        return cleaned.Length > DialRules.MaxLength ? cleaned.ToString(0, DialRules.MaxLength) : cleaned.ToString();
     }
 }
