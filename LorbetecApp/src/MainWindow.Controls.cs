@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Lorbetec.App.Services;
+using Lorbetec.Core;
 using Lorbetec.Core.Api;
 using Lorbetec.Core.Phone;
 
@@ -117,7 +118,7 @@ public sealed class BubbleRow {
 
 /// <summary>Fetches bubble attachments.</summary>
 internal static class MediaFetcher {
-    private static readonly HttpClient Http = new(Lorbetec.App.Services.MachineTrust.CreateHandler()) { Timeout = TimeSpan.FromSeconds(20) };
+    private static readonly HttpClient Http = new(MachineTrust.CreateHandler()) { Timeout = TimeSpan.FromMilliseconds(ProductInfo.RequestTimeoutMs) };
 
     public static async Task<byte[]?> BytesAsync(string url) {
         try {

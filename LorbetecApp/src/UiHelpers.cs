@@ -40,7 +40,7 @@ internal static class Ui
     {
         host.Background = Brush("Field");
         host.CornerRadius = new CornerRadius(16);
-        var panel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var panel = new StackPanel { Orientation = Orientation.Horizontal };
         // Radio buttons sharing a GroupName exclude each other across the same root. A fresh GUID
         // keeps two segment controls from unchecking each other.
         var group = "seg" + Guid.NewGuid().ToString("N");
@@ -74,12 +74,12 @@ internal static class Ui
     {
         var host = new Grid { Width = size, Height = size };
         host.Children.Add(new Ellipse { Fill = Brush("AvatarFill") });
-        host.Children.Add(new System.Windows.Controls.TextBlock
+        host.Children.Add(new TextBlock
         {
-            Text = initials, Foreground = System.Windows.Media.Brushes.White,
+            Text = initials, Foreground = Brushes.White,
             FontSize = size * 0.34, FontWeight = FontWeights.SemiBold,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-            VerticalAlignment = System.Windows.VerticalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
         });
         if (!string.IsNullOrEmpty(dot))
         {
@@ -88,8 +88,8 @@ internal static class Ui
                 // Matching 11px dot at the avatar's corner with its 2px Bg ring.
                 Width = 11, Height = 11, Fill = Brush(dot),
                 Stroke = Brush("Bg"), StrokeThickness = 2,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
-                VerticalAlignment = System.Windows.VerticalAlignment.Bottom,
+                HorizontalAlignment = HorizontalAlignment.Right,
+                VerticalAlignment = VerticalAlignment.Bottom,
                 Margin = new Thickness(0, 0, -2, -2),
             });
         }

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using Lorbetec.Core;
 using Lorbetec.Core.Api;
 
 namespace Lorbetec.App.Services;
@@ -143,5 +144,5 @@ internal sealed class SecretStore : ITokenStore
     /// <summary>
     /// Changing this prefix orphans every secret already saved under the old targets.
     /// </summary>
-    private static string Target(string name) => "ca.lorbetecvoip.windows/" + name;
+    private static string Target(string name) => ProductInfo.Identity + "/" + name;
 }
