@@ -567,7 +567,7 @@ public sealed class CallWindow : Window
             CaretBrush = Brushes.White,
             BorderThickness = new Thickness(0),
             FontSize = 14,
-            MaxLength = 64,
+            MaxLength = DialRules.MaxLength,
             VerticalContentAlignment = VerticalAlignment.Center,
             Padding = new Thickness(8, 6, 8, 6),
         };
